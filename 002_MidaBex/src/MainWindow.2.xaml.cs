@@ -64,8 +64,8 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             var message = ex.Message ?? string.Empty;
-            // Any InvalidOperationException counts as a dead session. That includes the "no access
-            // token" throw from EnsureValidTwitchAccessTokenAsync and the "Missing Twitch login or
+            // Any InvalidOperationException counts as a dead session. That includes the
+            // TwitchReauthRequiredException from EnsureValidTwitchAccessTokenAsync and the "Missing Twitch login or
             // access token" throw from EnsureIrcStartedAsync. Messages mentioning refresh or
             // sign-in are treated the same way and fall back to a full browser sign-in.
             if (ex is InvalidOperationException
@@ -88,180 +88,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Ensures the in-memory Twitch access token is not expired (60s skew). Refreshes and persists when needed.
+    /// Refreshes and persists the Twitch access token when needed through
+    /// RefreshTwitchTokenIfNeededAsync; true while a usable session remains. A
+    /// TwitchReauthRequiredException is left to the callers, which ask for a new sign-in.
     /// </summary>
     private async Task<bool> EnsureValidTwitchAccessTokenAsync()
     {
-        // Returns false when there is no token at all, or when no refresh token is available.
-        // Returns true when the token is still valid or was refreshed. Throws
-        // InvalidOperationException when the server answers without a token but without a definite
-        // rejection.
-        var session = _twitchSession;
-        if (session == null || string.IsNullOrWhiteSpace(session.AccessToken))
-        {
-            return false;
-        }
-
-        // A token expiring within the next 60 seconds is refreshed now rather than risk it lapsing
-        // mid-request. For example, if it expires at 12:00:30 and the time is 12:00:00, it is
-        // refreshed.
-        var skew = TimeSpan.FromSeconds(60);
-        if (session.ExpiresAtUtc > DateTime.UtcNow + skew)
-        {
-            return true;
-        }
-
-        var refreshToken = session.RefreshToken;
-        if (string.IsNullOrWhiteSpace(refreshToken))
-        {
-            _diag.LogChat(DiagnosticSeverity.Warn, "TWITCH_AUTH_REFRESH skip no_refresh_token");
-            return false;
-        }
-
-        // The pre-refresh session is kept so that a changed login or client id can be detected
-        // after the merge.
-        var prev = session;
-        _diag.LogChat(
-            DiagnosticSeverity.Info,
-            $"TWITCH_AUTH_REFRESH start login={session.Login} expiresAtUtc={session.ExpiresAtUtc:O}");
-
-        var payload = await DesktopAuthApi.RefreshDesktopSessionAsync(refreshToken: refreshToken)
-            .ConfigureAwait(true);
-
-        var payloadScopes = payload.Session.Scopes ?? Array.Empty<string>();
-        var payloadUserId = payload.User?.UserId;
-        var payloadProviderAccountId = payload.User?.ProviderAccountId;
-
-        // Only a definite rejection marks the session unrecoverable. That means a
-        // "reconnect_required" status, or an empty token together with a "failed" or
-        // "missing_refresh_token" refresh status. Other empty-token responses throw below, so the
-        // caller can start a new sign-in without latching the unrecoverable flag.
-        if (payload.Session.Status == "reconnect_required"
-            || (string.IsNullOrWhiteSpace(payload.Session.AccessToken)
-                && (string.Equals(payload.Session.RefreshStatus, "failed", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(payload.Session.RefreshStatus, "missing_refresh_token", StringComparison.OrdinalIgnoreCase))))
-        {
-            await MarkTwitchAuthenticationRequiredAsync("Authentication Required").ConfigureAwait(true);
-            return false;
-        }
-
-        if (string.IsNullOrWhiteSpace(payload.Session.AccessToken)
-            || string.Equals(payload.Session.Status, "missing", StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidOperationException(
-                "Refresh returned no access token — sign in again from Reconnect Twitch.");
-        }
-
-        // Keeps the existing user id unless the payload carries one. If neither has a value, the
-        // id becomes 0.
-        var valueOrDefault = session.UserId.GetValueOrDefault(0L);
-        long userIdOut = valueOrDefault;
-        if (payloadUserId.HasValue)
-        {
-            var num = payloadUserId.GetValueOrDefault();
-            userIdOut = num;
-        }
-
-        var expiresAtUtc = ResolveRefreshExpiryUtc(payload.Session);
-        // When no expiry can be resolved from the payload, the token is assumed to be good for one
-        // hour. That forces another refresh check once that hour, less the 60 s skew, has passed.
-        if (expiresAtUtc == default)
-        {
-            expiresAtUtc = DateTime.UtcNow.AddHours(1);
-        }
-
-        // Preserve login / client_id / session id when the refresh payload omits them so
-        // a partial server response cannot erase the desktop session mid-reconnect.
-        var fromPayloadLogin = LooksLikeTwitchLogin(payload.User?.ProviderLogin)
-            ? payload.User!.ProviderLogin!.Trim().ToLowerInvariant()
-            : null;
-        // The payload login is used only if it passes LooksLikeTwitchLogin. It is then trimmed and
-        // lower-cased; otherwise the previous login is kept.
-        var mergedLogin = fromPayloadLogin ?? session.Login;
-
-        var mergedClientId = !string.IsNullOrWhiteSpace(payload.Session.ClientId)
-            ? payload.Session.ClientId
-            : session.ClientId;
-
-        var mergedProviderAccountId = !string.IsNullOrWhiteSpace(payloadProviderAccountId)
-            ? payloadProviderAccountId
-            : session.ProviderAccountId;
-
-        var mergedSessionId = !string.IsNullOrWhiteSpace(payload.Session.SessionId)
-            ? payload.Session.SessionId
-            : session.SessionId;
-
-        var updated = new DesktopTwitchSession(
-            login: mergedLogin,
-            accessToken: payload.Session.AccessToken.Trim(),
-            refreshToken: payload.Session.RefreshToken?.Trim() ?? string.Empty,
-            expiresAtUtc: expiresAtUtc,
-            clientId: mergedClientId,
-            scopes: payloadScopes.Count > 0 ? payloadScopes : (session.Scopes ?? MergedDesktopOauthScopes),
-            status: payload.Session.Status ?? "active",
-            refreshStatus: payload.Session.RefreshStatus ?? "ok",
-            phase: payload.Session.Phase ?? "refreshed",
-            lastError: payload.Session.LastError,
-            sessionId: mergedSessionId,
-            userId: userIdOut,
-            providerAccountId: mergedProviderAccountId);
-        // The in-memory session is swapped before saving, so a failure in the credential store
-        // still leaves the new token in use for this run.
-        _twitchSession = updated;
-
-        _diag.LogChat(
-            DiagnosticSeverity.Info,
-            $"TWITCH_AUTH_REFRESH refreshed login={updated.Login} clientIdSource={DesktopTokenDebugLog.ClientIdSource(payload.Session.ClientId, session.ClientId)} expiresAtUtc={updated.ExpiresAtUtc:O}");
-        _diag.LogChat(DiagnosticSeverity.Info, TwitchTokenDiagnostics.FormatRefreshPayloadDebug(payload, updated));
-
-        var creds = new DesktopTwitchCredentials(
-            login: updated.Login,
-            accessToken: updated.AccessToken,
-            refreshToken: updated.RefreshToken,
-            clientId: updated.ClientId,
-            scopes: updated.Scopes,
-            expiresAtUtc: updated.ExpiresAtUtc,
-            sessionId: updated.SessionId,
-            userId: updated.UserId,
-            providerAccountId: updated.ProviderAccountId);
-
-        try
-        {
-            TwitchTokenDiagnostics.LogCredentialsSavePre(_diag, "desktop_token_refresh", creds);
-            // Saves the credentials, then reads them back to log whether the stored token matches
-            // what was written. Store errors are only logged and never fail the refresh.
-            await TwitchCredentialStore.SaveAsync(creds);
-            var readback = await TwitchCredentialStore.LoadAsync().ConfigureAwait(true);
-            TwitchTokenDiagnostics.LogCredentialsSavePost(
-                _diag,
-                "desktop_token_refresh",
-                readback != null && TwitchTokenDiagnostics.SameTokenMatch(readback, creds));
-        }
-        catch (Exception ex)
-        {
-            _diag.LogChat(
-                DiagnosticSeverity.Warn,
-                $"TWITCH_AUTH_REFRESH save_failed reason=credential_store_error err={ex.GetType().Name}");
-        }
-
-        // The login is compared case-insensitively and the client id exactly. Either change means
-        // the emotes and the IRC connection were set up for another identity, so both are rebuilt.
-        if (!string.Equals(prev.Login, updated.Login, StringComparison.OrdinalIgnoreCase)
-            || !string.Equals(prev.ClientId, updated.ClientId, StringComparison.Ordinal))
-        {
-            _diag.LogChat(
-                DiagnosticSeverity.Warn,
-                $"TWITCH_AUTH_REFRESH identity_change prevLogin={prev.Login} newLogin={updated.Login} prevClientId={DesktopTokenDebugLog.ClientIdSummary(prev.ClientId)} newClientId={DesktopTokenDebugLog.ClientIdSummary(updated.ClientId)} — refreshing emotes/IRC");
-            await _emoteService.RefreshAsync(updated.Login, updated.ClientId, updated.AccessToken, CancellationToken.None)
-                .ConfigureAwait(true);
-            _chatWindow.SetEmotes(_emoteService.Current);
-            // IRC is stopped explicitly before the forced start, so the old connection does not
-            // stay up under the previous identity.
-            await _twitchIrcClient.StopAsync().ConfigureAwait(true);
-            await EnsureIrcStartedAsync(true).ConfigureAwait(true);
-        }
-
-        return true;
+        await RefreshTwitchTokenIfNeededAsync().ConfigureAwait(true);
+        return HasUsableTwitchCredentials();
     }
 
     /// <summary>
@@ -446,7 +280,7 @@ public partial class MainWindow : Window
         {
             var effective = MediaPlaybackAssetPreferenceUtil.Sanitize(
                 DesktopMediaPolicy.Current.MediaPlaybackAssetPreference);
-            var playback = PlaybackAssetResolver.ResolvePlaybackUri(resolved, effective, classification: null);
+            var playback = PlaybackAssetResolver.ResolvePlaybackUri(resolved, effective, canonicalization: null);
             if (!string.Equals(playback, resolved, StringComparison.OrdinalIgnoreCase))
             {
                 _diag.LogAsset(

@@ -88,7 +88,7 @@ public partial class MainWindow
 
             if (!string.IsNullOrWhiteSpace(imageUrl))
             {
-                var resolved = await ResolveOverlayAssetBestEffortAsync(imageUrl, host, "event_alert", isSound: false)
+                var resolved = await ResolveOverlayAssetBestEffortAsync(imageUrl, host, "event_alert", forSound: false)
                     .ConfigureAwait(false);
                 // An empty resolve result keeps the original URL instead of blanking it.
                 if (!string.IsNullOrWhiteSpace(resolved)) imageUrl = resolved;
@@ -96,14 +96,14 @@ public partial class MainWindow
 
             if (!string.IsNullOrWhiteSpace(bannerBackgroundUrl))
             {
-                var resolved = await ResolveOverlayAssetBestEffortAsync(bannerBackgroundUrl, host, "event_alert", isSound: false)
+                var resolved = await ResolveOverlayAssetBestEffortAsync(bannerBackgroundUrl, host, "event_alert", forSound: false)
                     .ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(resolved)) bannerBackgroundUrl = resolved;
             }
 
             if (!string.IsNullOrWhiteSpace(soundUrl))
             {
-                var resolved = await ResolveOverlayAssetBestEffortAsync(soundUrl, host, "event_alert", isSound: true)
+                var resolved = await ResolveOverlayAssetBestEffortAsync(soundUrl, host, "event_alert", forSound: true)
                     .ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(resolved)) soundUrl = resolved;
             }
@@ -247,9 +247,9 @@ public partial class MainWindow
                 try
                 {
                     var host = EffectiveHostForAssets(payload.AppHost, _settings.AppHost);
-                    var asset = await ResolveOverlayAssetBestEffortAsync(payload.AssetUrl, host, payload.OverlayId, isSound: false)
+                    var asset = await ResolveOverlayAssetBestEffortAsync(payload.AssetUrl, host, payload.OverlayId, forSound: false)
                         .ConfigureAwait(false);
-                    var sound = await ResolveOverlayAssetBestEffortAsync(payload.SoundAssetUrl, host, payload.OverlayId, isSound: true)
+                    var sound = await ResolveOverlayAssetBestEffortAsync(payload.SoundAssetUrl, host, payload.OverlayId, forSound: true)
                         .ConfigureAwait(false);
                     // The gate is checked again after the awaits because asset resolution can take
                     // long enough for the gate to be disabled meanwhile.
@@ -468,10 +468,10 @@ public partial class MainWindow
         var key = msg.User + "\u001F" + msg.Message;
         // Keys older than 2500 ms expire first; the same user and text within that window is
         // dropped, after that it shows again.
-        while (_chatDedupeQueue.Count > 0 && now - _chatDedupeQueue.Peek().ts > 2500)
+        while (_chatDedupeQueue.Count > 0 && now - _chatDedupeQueue.Peek().Ticks > 2500)
         {
             var old = _chatDedupeQueue.Dequeue();
-            _chatDedupeKeys.Remove(old.key);
+            _chatDedupeKeys.Remove(old.Key);
         }
 
         if (!_chatDedupeKeys.Add(key))
@@ -537,7 +537,7 @@ public partial class MainWindow
                 await _emoteService.RefreshAsync(
                     _settings.TwitchLogin,
                     _twitchSession.ClientId,
-                    _twitchSession.AccessToken);
+                    _twitchSession.AccessToken, CancellationToken.None);
                 _chatWindow.SetEmotes(_emoteService.Current);
                 _diag.LogChat(
                     DiagnosticSeverity.Info,

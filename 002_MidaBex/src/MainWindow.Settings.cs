@@ -569,27 +569,27 @@ public partial class MainWindow
                 _runtimeClient,
                 _settings,
                 _settingsStore,
-                onChaosDisable: () => PerformLocalEmergencyStop(
+                disableChaosEmergencyStop: () => PerformLocalEmergencyStop(
                     "CHAOS_STOP Stream Deck Disable Chaos — inputs released; overlay/alert/screen-effect/spinner queues cleared; active media stopped"),
                 refreshChaosUi: RefreshChaosStatusUi,
-                onConnectRuntime: () => ConnectRuntimeAsync(_settings.AuthKey),
-                onDisconnectRuntime: DisconnectRuntimeAsync,
-                applyPassThroughVisibility: () =>
+                connectRuntime: () => ConnectRuntimeAsync(_settings.AuthKey),
+                disconnectRuntime: DisconnectRuntimeAsync,
+                applyPassThrough: () =>
                 {
                     ApplyPassThroughModules();
                     DesktopMediaPolicy.UpdateFromSettings(_settings);
                     EnsureTopMost();
                 },
-                refreshPassThroughChecksUi: () =>
+                refreshPassThroughUi: () =>
                 {
                     RefreshPassThroughChecksFromSettings();
                     RefreshMediaPlaybackChecksFromSettings();
                 },
-                hasTwitchCredentials: HasUsableTwitchCredentials,
-                reconnectTwitchChat: ReconnectTwitchChatFromBridgeAsync,
+                twitchConfigured: HasUsableTwitchCredentials,
+                reconnectTwitch: ReconnectTwitchChatFromBridgeAsync,
                 ircConnected: () => _ircChatConnected,
                 ircStatus: () => _lastIrcStatus,
-                refreshVolumeWindow: () => _volumeWindow?.ReloadFromSettings());
+                volumeUiRefresh: () => _volumeWindow?.ReloadFromSettings());
 
             _streamDeckRouter = new StreamDeckBridgeRouter(
                 _streamDeckAuth,

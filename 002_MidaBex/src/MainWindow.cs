@@ -798,7 +798,7 @@ public partial class MainWindow : Window
 
             // The session is persisted before the settings save, and the three problem flags are
             // cleared after it, so the new token is in place before any later step reads it.
-            PersistTwitchSession(session, applyBootstrapRefreshStamp: true);
+            PersistTwitchSession(session, fullOAuth: true);
             _settings.TwitchLogin = login;
             _settings.TwitchDisplayName = displayName;
             if (grantedScopes.Length > 0)

@@ -235,6 +235,9 @@ public partial class MainWindow : Window
         _eventAlertWindow.BoundsChanged += EventAlertWindowOnBoundsChanged;
         _viewerCountWindow.BoundsChanged += ViewerCountWindowOnBoundsChanged;
         _liveViewersWindow.BoundsChanged += LiveViewersWindowOnBoundsChanged;
+        // Bound before the window loads: the check boxes' Changed handlers do nothing until
+        // IsLoaded, so binding cannot read a half-bound UI back into settings.
+        BindSettingsToUi();
         Loaded += MainWindow_Loaded;
         Closing += MainWindow_Closing;
         WireRuntimeEvents();
