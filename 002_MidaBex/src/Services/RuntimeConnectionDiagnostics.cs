@@ -228,7 +228,7 @@ public static class RuntimeConnectionDiagnostics
         string? exceptionMessage,
         int? closeCode,
         string? closeReason,
-        string? httpHint)
+        string? httpHint = null)
     {
         var sb = new StringBuilder();
         sb.Append("phase=").Append(phase);

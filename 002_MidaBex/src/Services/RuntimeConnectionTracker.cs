@@ -276,7 +276,7 @@ public sealed class RuntimeConnectionTracker
         }
         else if (isRetrying && showWarning && _lastFailure != null)
         {
-            message = RuntimeConnectionDiagnostics.UserCopy(_lastFailure.Value).BadgeLabel;
+            message = RuntimeConnectionDiagnostics.UserCopy(_lastFailure.Value).Compact;
         }
 
         var snapPhase = phaseForLabels == RuntimeConnectionPhase.Reconnecting

@@ -100,9 +100,9 @@ public sealed class SettingsStore
 
         var migrated = TwitchCredentialStore.TryImportFromPlainSettings(
             settings,
-            validatedAtUnixMs: 0,
-            refreshedAtUnixMs: 0,
-            expiresAtUnixMs: settings.TwitchTokenExpiresAtUnixMs);
+            expiresAtFromOAuthUnixMs: 0,
+            expiresInFromRefresh: 0,
+            tokenExpiresFallback: settings.TwitchTokenExpiresAtUnixMs);
         if (migrated == null)
         {
             return;
@@ -112,7 +112,7 @@ public sealed class SettingsStore
         {
             // Strict write: it must throw on failure, so the catch below keeps the plaintext
             // tokens.
-            store.Write(migrated, strict: true);
+            store.Write(migrated, isFullOAuthCompletion: false);
         }
         catch
         {

@@ -344,8 +344,8 @@ public sealed class TwitchIrcClient : IAsyncDisposable
 
                 MessageReceived?.Invoke(new ChatMessagePayload(author, content, DateTimeOffset.Now, color,
                     Source: "irc",
-                    EmoteTags: emotes,
-                    PrefixedPrivmsgChars: bitPrefixLength));
+                    IrcEmotesTag: emotes,
+                    IrcEmotesIndexOffset: bitPrefixLength));
             }
         }
     }

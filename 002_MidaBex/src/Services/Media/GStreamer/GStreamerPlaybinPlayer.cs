@@ -118,7 +118,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
 
             // A 0 from set_state is treated as failure. A missing native binding also yields 0 and
             // fails the same way.
-            var ret = GStreamerNative.GstElementSetState?.Invoke(_playbin, GStreamerNative.StatePlaying) ?? 0;
+            var ret = GStreamerNative.GstElementSetState?.Invoke(_playbin, GStreamerNative.GstStatePlaying) ?? 0;
             if (ret == 0)
             {
                 GStreamerRuntime.Log("set_state PLAYING failed");
@@ -544,7 +544,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
         var timeoutNs = (ulong)Math.Max(1, timeout.TotalMilliseconds) * 1_000_000UL;
         var ret = GStreamerNative.GstElementGetState(_playbin, out var state, out var pending, timeoutNs);
 
-        if (ret == GStreamerNative.StateChangeFailure)
+        if (ret == GStreamerNative.GstStateChangeFailure)
         {
             GStreamerRuntime.Log($"get_state FAILURE state={state} pending={pending}");
             return false;
@@ -552,13 +552,13 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
 
         // ASYNC after the full timeout means the state change never finished, and it is treated as
         // failure.
-        if (ret == GStreamerNative.StateChangeAsync)
+        if (ret == GStreamerNative.GstStateChangeAsync)
         {
             GStreamerRuntime.Log($"get_state timeout ASYNC state={state} pending={pending}");
             return false;
         }
 
-        if (state == GStreamerNative.StatePlaying || state == GStreamerNative.StatePaused)
+        if (state == GStreamerNative.GstStatePlaying || state == GStreamerNative.GstStatePaused)
         {
             GStreamerRuntime.Log($"get_state ok ret={ret} state={state} pending={pending}");
             return true;
@@ -583,7 +583,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
 
             // Errors are polled with a zero timeout before each EOS wait, so an error already on
             // the bus is seen within one 100 ms EOS poll.
-            var errMsg = GStreamerNative.GstBusTimedPopFiltered(bus, 0, GStreamerNative.MessageError);
+            var errMsg = GStreamerNative.GstBusTimedPopFiltered(bus, 0, GStreamerNative.GstMessageError);
             if (errMsg != nint.Zero)
             {
                 try
@@ -606,7 +606,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
 
             // This wait is 100 ms in nanoseconds. It also bounds how long the loop takes to see
             // cancellation.
-            var eos = GStreamerNative.GstBusTimedPopFiltered(bus, 100_000_000, GStreamerNative.MessageEos);
+            var eos = GStreamerNative.GstBusTimedPopFiltered(bus, 100_000_000, GStreamerNative.GstMessageEos);
             if (eos != nint.Zero)
             {
                 try
@@ -630,7 +630,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
         if (_bus == nint.Zero || GStreamerNative.GstBusTimedPopFiltered == null)
             return;
 
-        var errMsg = GStreamerNative.GstBusTimedPopFiltered(_bus, 0, GStreamerNative.MessageError);
+        var errMsg = GStreamerNative.GstBusTimedPopFiltered(_bus, 0, GStreamerNative.GstMessageError);
         if (errMsg == nint.Zero)
             return;
 
@@ -820,7 +820,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
         {
             // The pipeline is set to NULL but kept, so the next Play can reuse the playbin when
             // nothing requires a rebuild.
-            GStreamerNative.GstElementSetState?.Invoke(_playbin, GStreamerNative.StateNull);
+            GStreamerNative.GstElementSetState?.Invoke(_playbin, GStreamerNative.GstStateNull);
         }
 
         if (clearCallbacks)
@@ -853,7 +853,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
 
         if (_playbin != nint.Zero)
         {
-            GStreamerNative.GstElementSetState?.Invoke(_playbin, GStreamerNative.StateNull);
+            GStreamerNative.GstElementSetState?.Invoke(_playbin, GStreamerNative.GstStateNull);
             GStreamerNative.GstObjectUnref?.Invoke(_playbin);
             _playbin = nint.Zero;
         }

@@ -1,0 +1,10 @@
+namespace MidaBex.Services.Media;
+
+public enum MediaCategory
+{
+    Overlay,
+    OverlayAudioOnly,
+    Alert,
+    Clip,
+    ChaosWheel,
+}
