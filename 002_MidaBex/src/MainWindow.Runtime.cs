@@ -18,11 +18,11 @@ public partial class MainWindow
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         InitializeOverlayAndChatBounds();
-        // The presentation windows are shown before their modes are applied, so click-through and
-        // edit mode act on windows that already have a handle.
+        // The overlay windows are shown before their modes are applied, so click-through and edit
+        // mode act on windows that already have a handle; the screen-effect window shows itself
+        // for each effect.
         _overlayWindow.Show();
         _eventAlertWindow.Show();
-        _screenEffectWindow.Show();
         ApplyPassThroughModules();
         ApplyModesToFrames();
         ApplyChatStyle();
@@ -281,8 +281,6 @@ public partial class MainWindow
                     var sound = await ResolveOverlayAssetBestEffortAsync(payload.SoundUrl ?? string.Empty, host, payload.EffectId, forSound: true)
                         .ConfigureAwait(false);
                     var resolved = payload with { AssetUrl = asset, SoundUrl = sound };
-                    _diag.LogScreenEvent(DiagnosticSeverity.Info,
-                        $"SHOW effect_id={payload.EffectId} duration_ms={payload.DurationMs} asset={DescribePath(asset ?? string.Empty)} sound={DescribePath(sound ?? string.Empty)}");
                     await (await Dispatcher.InvokeAsync(() => _screenEffectWindow.PlayEffectAsync(resolved)))
                         .ConfigureAwait(false);
                 }
