@@ -211,10 +211,10 @@ internal static class UpdaterHandoff
         if (IsUnder(full, legacyInstall))
             return true;
 
-        // Matches only a whole folder segment named by LegacyNospaceFolder, not a longer name that
-        // contains it.
-        if (full.Contains(Path.DirectorySeparatorChar + LegacyNospaceFolder + Path.DirectorySeparatorChar,
-                StringComparison.OrdinalIgnoreCase))
+        // The legacy no-space install sat directly under Program Files or LocalAppData; the
+        // production canonical folder ZensaZaControls\MidaBex must not match it.
+        if (IsUnder(full, Path.Combine(programFiles, LegacyNospaceFolder))
+            || IsUnder(full, Path.Combine(localAppData, LegacyNospaceFolder)))
             return true;
 
         if (full.Contains(LegacyRc10201Folder, StringComparison.OrdinalIgnoreCase))
