@@ -10,7 +10,7 @@ using MidaBex.Services;
 
 namespace MidaBex.Tests;
 
-public sealed class RuntimeClientTests : IAsyncDisposable
+public sealed class RuntimeClientTests : IAsyncLifetime
 {
     private readonly HttpListener _listener = new();
     private readonly string _url;
@@ -31,7 +31,9 @@ public sealed class RuntimeClientTests : IAsyncDisposable
         _client.StatusChanged += _snapshots.Enqueue;
     }
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         await _client.StopAsync(manualDisconnect: true);
         _listener.Close();
@@ -136,6 +138,10 @@ public sealed class RuntimeClientTests : IAsyncDisposable
     public async Task ExecutionAck_AndQueueStatusAnswer_OnTheWire()
     {
         _client.GetExecutionQueueSnapshot = () => new object[] { new { execution_id = "x1", status = "queued", position = 1 } };
+        var lease = new ExecutionOwnershipLease(
+            new ExecutionOwnershipPayload("x1", true, "granted", false, ClaimGeneration: 3, DispatchAttemptId: "d7"),
+            Environment.TickCount64);
+        _client.GetOwnershipLease = id => id == "x1" ? lease : null;
         var (peer, _) = await ConnectAsync();
 
         _client.SendExecutionAck("x1", "failed", "r1", "playback_failed", clientMeta: new { type = "control" });
@@ -146,6 +152,7 @@ public sealed class RuntimeClientTests : IAsyncDisposable
                 ack.GetProperty("status").GetString(), ack.GetProperty("redemption_id").GetString(),
                 ack.GetProperty("reason").GetString(), ack.GetProperty("desktop_instance_id").GetString(),
                 ack.GetProperty("result").GetProperty("type").GetString()));
+        Assert.Equal((3, "d7"), (ack.GetProperty("claim_generation").GetInt32(), ack.GetProperty("dispatch_attempt_id").GetString()));
 
         await SendAsync(peer, """{"type":"execution_queue_status_request"}""");
         var status = await ReceiveAsync(peer);
