@@ -24,9 +24,11 @@ namespace MidaBex.Services;
 /// <item><c>control</c>, <c>overlay</c>, <c>event_alert</c> (tracked, with <c>event_id</c>): fields of
 /// ControlPayload (actions: kind, key, mouse_button, duration_ms, chord_with_previous), OverlayPayload
 /// (plus optional <c>image_url</c>/<c>sound_url</c> fallback hints) and EventAlertPayload; each gets a
-/// delivery_ack.</item>
+/// delivery_ack: queued (a redelivered event_id too, but it is not raised again), or failed with
+/// chaos_disabled while chaos is off (unsupported when unreadable).</item>
 /// <item><c>screen_effect</c> (ScreenEffectPayload), <c>chaos_spinner</c> (<c>asset_url</c>),
-/// <c>chat_message</c> (ChatMessagePayload relayed from EventSub), <c>viewer_count</c> (<c>count</c>),
+/// <c>chat_message</c> (ChatMessagePayload relayed from EventSub; <c>at</c> defaults to receipt time),
+/// <c>viewer_count</c> (<c>count</c>),
 /// <c>live_viewers</c> (<c>viewers</c>: array of names).</item>
 /// <item><c>execution_ownership</c> (ExecutionOwnershipPayload), <c>execution_reopen</c>
 /// (<c>execution_id</c>), <c>execution_queue_status_request</c> (answered with execution_queue_status).</item>
