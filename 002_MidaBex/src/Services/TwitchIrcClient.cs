@@ -41,6 +41,8 @@ public sealed class TwitchIrcClient : IAsyncDisposable
         }
     }
     public event Action<ChatMessagePayload>? MessageReceived;
+    /// <summary>Twitch's IRC WebSocket; tests point it at a loopback peer.</summary>
+    public Uri ServerUri { get; init; } = new("wss://irc-ws.chat.twitch.tv:443");
     public event Action? AuthenticationRejected;
 
     // Optional hooks (so MainWindow can log+copy)
@@ -176,7 +178,7 @@ public sealed class TwitchIrcClient : IAsyncDisposable
                 var connectingKey = _retryAttempt == 0 ? "TWITCH_CHAT connecting" : "TWITCH_CHAT reconnecting";
                 DiagnosticLog?.Invoke(DiagnosticSeverity.Info, connectingKey);
                 StatusChanged?.Invoke(_retryAttempt == 0 ? "Chat: Connecting..." : "Chat: Reconnecting...");
-                await _ws.ConnectAsync(new Uri("wss://irc-ws.chat.twitch.tv:443"), ct).ConfigureAwait(false);
+                await _ws.ConnectAsync(ServerUri, ct).ConfigureAwait(false);
                 // PASS must go before NICK or the server rejects the login; the CAP request
                 // enables the tags, USERNOTICE and membership lines the parser relies on.
                 await SendRawAsync($"PASS oauth:{accessToken}\r\n", ct).ConfigureAwait(false);
