@@ -162,7 +162,9 @@ public partial class ChatOverlayWindow : Window
                 return;
             }
 
-            bitmap.DownloadFailed += (_, e) => UiDiagnosticLog?.Invoke($"CHAT_EMOTE_FAILED code={code} url={url} error={e.ErrorException?.Message}");
+            EventHandler<ExceptionEventArgs> failed = (_, e) => UiDiagnosticLog?.Invoke($"CHAT_EMOTE_FAILED code={code} url={url} error={e.ErrorException?.Message}");
+            bitmap.DownloadFailed += failed;
+            bitmap.DecodeFailed += failed;
             _images[url] = bitmap;
         }
 

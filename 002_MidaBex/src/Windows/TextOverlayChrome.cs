@@ -87,7 +87,7 @@ internal static class TextOverlayChrome
     /// <summary>Set on the frame so every text inside inherits them.</summary>
     public static void ApplyText(Border frame, string family, string color, double size)
     {
-        frame.SetValue(TextElement.FontFamilyProperty, new FontFamily(family));
+        frame.SetValue(TextElement.FontFamilyProperty, new FontFamily(string.IsNullOrWhiteSpace(family) ? "Segoe UI" : family));
         frame.SetValue(TextElement.FontSizeProperty, size);
         if (TryBrush(color) is { } brush)
         {
