@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -14,24 +13,7 @@ namespace MidaBex.Windows;
 /// </summary>
 internal static class TextOverlayChrome
 {
-    private const int GwlExStyle = -20;
-    private const int WsExTransparent = 0x00000020;
-    private const int WsExLayered = 0x00080000;
-    private const int WmExitSizeMove = 0x0232;
-    private const uint SwpNoSize = 0x0001;
-    private const uint SwpNoMove = 0x0002;
-    private const uint SwpNoActivate = 0x0010;
-    private static readonly nint HwndTopmost = -1;
     private static readonly Brush EditBorder = Freeze(new SolidColorBrush(Color.FromRgb(0x4D, 0x9F, 0xFF)));
-
-    [DllImport("user32.dll")]
-    private static extern int GetWindowLong(nint hWnd, int nIndex);
-
-    [DllImport("user32.dll")]
-    private static extern int SetWindowLong(nint hWnd, int nIndex, int dwNewLong);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetWindowPos(nint hWnd, nint hWndInsertAfter, int x, int y, int cx, int cy, uint uFlags);
 
     /// <summary>
     /// Creates the handle at once so modes apply before the first Show. Bounds are reported only
@@ -43,7 +25,7 @@ internal static class TextOverlayChrome
         var hwnd = new WindowInteropHelper(window).EnsureHandle();
         HwndSource.FromHwnd(hwnd)?.AddHook((nint _, int msg, nint _, nint _, ref bool _) =>
         {
-            if (msg == WmExitSizeMove)
+            if (msg == OverlayWindowNative.WmExitSizeMove)
             {
                 boundsChanged(new Rect(window.Left, window.Top, window.Width, window.Height));
             }
@@ -64,24 +46,15 @@ internal static class TextOverlayChrome
     public static void SetMode(Window window, bool edit, bool transparent)
     {
         window.ResizeMode = edit ? ResizeMode.CanResizeWithGrip : ResizeMode.NoResize;
-        var hwnd = new WindowInteropHelper(window).EnsureHandle();
-        var style = GetWindowLong(hwnd, GwlExStyle);
-        // WS_EX_LAYERED stays when click-through ends: AllowsTransparency needs it.
-        style = transparent && !edit
-            ? style | WsExTransparent | WsExLayered
-            : style & ~WsExTransparent;
-        SetWindowLong(hwnd, GwlExStyle, style);
+        OverlayWindowNative.SetClickThrough(window, transparent && !edit);
     }
 
     public static void EnsureTopmost(Window window)
     {
-        if (!window.IsVisible)
+        if (window.IsVisible)
         {
-            return;
+            OverlayWindowNative.EnsureTopmost(window);
         }
-
-        // Re-asserted on a timer because games and fullscreen apps push topmost windows down.
-        SetWindowPos(new WindowInteropHelper(window).Handle, HwndTopmost, 0, 0, 0, 0, SwpNoMove | SwpNoSize | SwpNoActivate);
     }
 
     /// <summary>Set on the frame so every text inside inherits them.</summary>
