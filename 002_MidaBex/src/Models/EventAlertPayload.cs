@@ -3,7 +3,7 @@ namespace MidaBex.Models;
 /// <summary>
 /// One event alert (raid, follow, sub, subgift, cheer, shoutout or clip) as the runtime sends it.
 /// </summary>
-public sealed class EventAlertPayload
+public sealed record EventAlertPayload
 {
     public string Kind { get; init; } = string.Empty;
     public string? UserLogin { get; init; }

@@ -472,7 +472,7 @@ public sealed class RuntimeClient
             {
                 "control" => root.Deserialize<ControlPayload>(InboundJson),
                 "overlay" => root.Deserialize<OverlayPayload>(InboundJson),
-                _ => root.Deserialize<EventAlertPayload>(InboundJson),
+                _ => ReadEventAlert(root),
             };
         }
         catch (JsonException)
@@ -519,6 +519,18 @@ public sealed class RuntimeClient
                 EventAlertReceived?.Invoke(alert);
                 break;
         }
+    }
+
+    /// <summary>
+    /// The clip URL may come under any of EventAlertClipUrl's keys; the first one present becomes
+    /// ClipSccMp4Url.
+    /// </summary>
+    private EventAlertPayload? ReadEventAlert(JsonElement root)
+    {
+        var alert = root.Deserialize<EventAlertPayload>(InboundJson);
+        var clipUrl = EventAlertClipUrl.ReadNormalizedClipUrl(root, out _);
+        Log(DiagnosticSeverity.Info, EventAlertClipUrl.BuildParseLogLines(root, clipUrl));
+        return alert is null ? null : alert with { ClipSccMp4Url = clipUrl };
     }
 
     /// <summary>
