@@ -210,42 +210,7 @@ public partial class MainWindow
     /// </summary>
     private void PerformLocalEmergencyStop(string logLine)
     {
-        _inputExecutor.EmergencyStopOperations();
-        _overlayWindow.ClearQueueAndStopPlayback();
-
-        lock (_chaosSpinnerQueueLock)
-        {
-            _chaosSpinnerQueue.Clear();
-        }
-
-        lock (_eventAlertQueueLock)
-        {
-            _eventAlertQueue.Clear();
-        }
-
-        try
-        {
-            _eventAlertWindow.ForceStopAllPlayback();
-        }
-        catch
-        {
-            // Ignore playback stop failures.
-        }
-
-        lock (_screenEffectQueueLock)
-        {
-            _screenEffectQueue.Clear();
-        }
-
-        try
-        {
-            _screenEffectWindow.ForceStopAllPlayback();
-        }
-        catch
-        {
-            // Ignore playback stop failures.
-        }
-
+        ClearLocalExecutionState();
         _ = DrainReceivedOverlaysAsync();
         _diag.LogRuntime(DiagnosticSeverity.Info, logLine);
         NotifyRuntimeStateChangedForUi();

@@ -348,6 +348,17 @@ public partial class MainWindow
         // The runtime stops before the local queues are cleared. Clearing first could let items
         // arriving in between refill them. The chaos gate is left as it is.
         await _runtimeClient.StopAsync(manualDisconnect: true).ConfigureAwait(true);
+        ClearLocalExecutionState();
+        _diag.LogRuntime(DiagnosticSeverity.Info, "RUNTIME user_disconnect cleanup queues/media (chaos gate unchanged)");
+        NotifyRuntimeStateChangedForUi();
+    }
+
+    /// <summary>
+    /// Releases inputs, stops media and clears the overlay, alert, screen-effect and spinner
+    /// queues; shared by the disconnect and the local emergency stop.
+    /// </summary>
+    private void ClearLocalExecutionState()
+    {
         // Inputs are released before media and queues are cleared.
         _inputExecutor.EmergencyStopOperations();
         _overlayWindow.ClearQueueAndStopPlayback();
@@ -386,9 +397,6 @@ public partial class MainWindow
         {
             // Ignore playback stop failures.
         }
-
-        _diag.LogRuntime(DiagnosticSeverity.Info, "RUNTIME user_disconnect cleanup queues/media (chaos gate unchanged)");
-        NotifyRuntimeStateChangedForUi();
     }
 
         private async void DisconnectButton_Click(object sender, RoutedEventArgs e)
