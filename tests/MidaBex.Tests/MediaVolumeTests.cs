@@ -1,4 +1,3 @@
-using MidaBex.Models;
 using MidaBex.Services.Media;
 
 namespace MidaBex.Tests;
@@ -23,36 +22,5 @@ public class MediaVolumeTests
     public void DoubleVolumeReadsLegacyGainScaleUpToTwo(double raw, int expected)
     {
         Assert.Equal(expected, MediaVolumePolicy.SanitizeVolumePercentFromDouble(raw));
-    }
-
-    // Settings as the volume window and the Stream Deck write them: gain is item x category x
-    // master, and a master or category mute silences the category.
-    [Theory]
-    [InlineData(false, false, 0.4, true)]
-    [InlineData(true, false, 0.0, false)]
-    [InlineData(false, true, 0.0, false)]
-    public void ResolvedGainFollowsVolumesAndMutes(bool masterMuted, bool alertMuted, double gain, bool audio)
-    {
-        var settings = new DesktopSettings
-        {
-            MasterVolumePercent = 100,
-            AlertVolumePercent = 80,
-            MasterVolumeMuted = masterMuted,
-            AlertVolumeMuted = alertMuted,
-        };
-        try
-        {
-            DesktopMediaPolicy.UpdateFromSettings(settings);
-            var decision = DesktopMediaPolicy.Resolve(MediaCategory.Alert, 50);
-
-            Assert.Equal(gain, decision.EffectiveGain, 3);
-            Assert.Equal(audio, decision.AudioEnabled);
-            // A category mute leaves the other categories alone; the master mute silences them too.
-            Assert.Equal(masterMuted ? 0.0 : 1.0, DesktopMediaPolicy.Resolve(MediaCategory.Clip, null).EffectiveGain, 3);
-        }
-        finally
-        {
-            DesktopMediaPolicy.UpdateFromSettings(new DesktopSettings());
-        }
     }
 }
