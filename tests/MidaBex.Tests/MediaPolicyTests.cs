@@ -6,8 +6,11 @@ using MidaBex.Services.Media;
 
 namespace MidaBex.Tests;
 
-/// <summary>DesktopMediaPolicy holds one static snapshot, so its tests never run in parallel.</summary>
-[Collection("DesktopMediaPolicy")]
+/// <summary>
+/// DesktopMediaPolicy holds one static snapshot and the clip cache follows the app data folder that
+/// SettingsStoreTests moves, so these tests never run beside those.
+/// </summary>
+[Collection("ProcessWideState")]
 public class MediaPolicyTests
 {
     [Theory]

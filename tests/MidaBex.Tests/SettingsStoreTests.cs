@@ -3,6 +3,7 @@ using MidaBex.Services;
 
 namespace MidaBex.Tests;
 
+[Collection("ProcessWideState")]
 public sealed class SettingsStoreTests
 {
     [Fact]
