@@ -674,7 +674,7 @@ public partial class MainWindow
             _viewerCountWindow.Left = screenLeft + 24;
             _viewerCountWindow.Top = screenTop + 24;
             _viewerCountWindow.Width = 220;
-            _viewerCountWindow.Height = 120;
+            _viewerCountWindow.Height = 140;
             _settings.ViewerCountLeft = _viewerCountWindow.Left;
             _settings.ViewerCountTop = _viewerCountWindow.Top;
             _settings.ViewerCountWidth = _viewerCountWindow.Width;

@@ -793,7 +793,7 @@ public partial class MainWindow : Window
                 RefreshToken = refresh,
                 ClientId = clientId,
                 AccessValidUntilLocalTicks = nowTicks,
-                FirstFullAuthLocalTicks = 0
+                FirstFullAuthLocalTicks = DateTime.Now.Ticks
             };
 
             // The session is persisted before the settings save, and the three problem flags are

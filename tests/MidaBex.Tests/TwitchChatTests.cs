@@ -17,8 +17,8 @@ public class TwitchChatTests
     [InlineData(@"@color=#1E90FF;display-name=Some\sOne;emotes=25:0-4;bits=100 :someone!someone@someone.tmi.twitch.tv PRIVMSG #streamer :Kappa hi",
         "Some One|[100 bits] Kappa hi|#1E90FF|25:0-4|11|irc")]
     [InlineData(":viewer!viewer@viewer.tmi.twitch.tv PRIVMSG #streamer :hello", "viewer|hello|||0|irc")]
-    [InlineData("@color=;custom-reward-id=r1;emotes= :viewer!viewer@viewer.tmi.twitch.tv PRIVMSG #streamer :do it",
-        "viewer|[Redeem] do it|||0|irc")]
+    [InlineData("@color=;custom-reward-id=r1;emotes=25:6-10 :viewer!viewer@viewer.tmi.twitch.tv PRIVMSG #streamer :do it Kappa",
+        "viewer|[Redeem] do it Kappa||25:6-10|9|irc")]
     [InlineData(@"@display-name=Gifter;color=#FF0000;msg-id=subgift;system-msg=Gifter\sgifted\sa\ssub! :tmi.twitch.tv USERNOTICE #streamer",
         "Gifter|Gifter gifted a sub!|#FF0000||0|irc-notice")]
     [InlineData("@login=raider;msg-id=raid;msg-param-displayName=Raider;msg-param-viewerCount=5 :tmi.twitch.tv USERNOTICE #streamer",

@@ -341,7 +341,11 @@ public sealed class TwitchIrcClient : IAsyncDisposable
                     if (string.IsNullOrWhiteSpace(content))
                         content = "[Redeem]";
                     else if (!content.StartsWith("[Redeem]", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The added tag shifts the emote ranges just as the bits prefix does.
                         content = "[Redeem] " + content;
+                        bitPrefixLength += "[Redeem] ".Length;
+                    }
                 }
 
                 MessageReceived?.Invoke(new ChatMessagePayload(author, content, DateTimeOffset.Now, color,
