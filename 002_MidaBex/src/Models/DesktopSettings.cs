@@ -165,13 +165,14 @@ public sealed class DesktopSettings
             return true;
         }
 
-        if (el.ValueKind == JsonValueKind.String && double.TryParse(
+        // Numeric strings are whole percents, as DesktopMediaPolicy.ReadItemVolumePercent reads them.
+        if (el.ValueKind == JsonValueKind.String && int.TryParse(
                 el.GetString(),
-                System.Globalization.NumberStyles.Float,
+                System.Globalization.NumberStyles.Integer,
                 System.Globalization.CultureInfo.InvariantCulture,
-                out var d))
+                out var s))
         {
-            percent = MediaVolumePolicy.SanitizeVolumePercentFromDouble(d);
+            percent = MediaVolumePolicy.SanitizeVolumePercent(s);
             return true;
         }
 
