@@ -246,7 +246,7 @@ public partial class MainWindow
                     var sound = await ResolveOverlayAssetBestEffortAsync(payload.SoundUrl ?? string.Empty, host, payload.EffectId, forSound: true)
                         .ConfigureAwait(false);
                     var resolved = payload with { AssetUrl = asset, SoundUrl = sound };
-                    await (await Dispatcher.InvokeAsync(() => _screenEffectWindow.PlayEffectAsync(resolved)))
+                    await (await Dispatcher.InvokeAsync(() => _screenEffectWindow.PlayEffectAsync(resolved, _diag)))
                         .ConfigureAwait(false);
                 }
                 catch (Exception ex)

@@ -18,8 +18,6 @@ public partial class ScreenEffectWindow : Window
 
     private readonly MediaSurface _visual;
     private readonly MediaSurface _sound = new(null);
-    /// <summary>Nothing hands this window the app's logger, so it writes screenevent.log itself.</summary>
-    private readonly DiagnosticFileLogger _log = new(new SettingsStore().AppDataDir);
     private CancellationTokenSource _stopCts = new();
 
     public ScreenEffectWindow()
@@ -43,14 +41,14 @@ public partial class ScreenEffectWindow : Window
         old.Cancel();
     }
 
-    /// <summary>Completes when the effect is over or was stopped.</summary>
-    public async Task PlayEffectAsync(ScreenEffectPayload payload)
+    /// <summary>Completes when the effect is over or was stopped; logs to screenevent.log.</summary>
+    public async Task PlayEffectAsync(ScreenEffectPayload payload, DiagnosticFileLogger log)
     {
         var ct = _stopCts.Token;
         var durationMs = payload.DurationMs > 0 ? payload.DurationMs : DefaultDurationMs;
         var decision = DesktopMediaPolicy.Resolve(MediaCategory.Overlay, 100, _visual.EngineId);
         DesktopMediaPolicy.LogDecision(decision);
-        _log.LogScreenEvent(DiagnosticSeverity.Info,
+        log.LogScreenEvent(DiagnosticSeverity.Info,
             $"EFFECT_START effect_id={payload.EffectId} duration_ms={durationMs} asset={payload.AssetUrl} sound={payload.SoundUrl} visual={decision.VisualEnabled} audio={decision.AudioEnabled}");
 
         MessageText.Text = decision.VisualEnabled ? payload.Message : string.Empty;
@@ -67,11 +65,11 @@ public partial class ScreenEffectWindow : Window
             await Task.Delay(durationMs, ct).ConfigureAwait(true);
             await LogErrorAsync(visual, "asset").ConfigureAwait(true);
             await LogErrorAsync(sound, "sound").ConfigureAwait(true);
-            _log.LogScreenEvent(DiagnosticSeverity.Info, $"EFFECT_END effect_id={payload.EffectId}");
+            log.LogScreenEvent(DiagnosticSeverity.Info, $"EFFECT_END effect_id={payload.EffectId}");
         }
         catch (OperationCanceledException)
         {
-            _log.LogScreenEvent(DiagnosticSeverity.Info, $"EFFECT_STOPPED effect_id={payload.EffectId}");
+            log.LogScreenEvent(DiagnosticSeverity.Info, $"EFFECT_STOPPED effect_id={payload.EffectId}");
         }
         finally
         {
@@ -85,7 +83,7 @@ public partial class ScreenEffectWindow : Window
                 return;
             var (_, error) = await part.ConfigureAwait(true);
             if (error != null)
-                _log.LogScreenEvent(DiagnosticSeverity.Warn, $"EFFECT_MEDIA_ERR effect_id={payload.EffectId} part={what} error={error}");
+                log.LogScreenEvent(DiagnosticSeverity.Warn, $"EFFECT_MEDIA_ERR effect_id={payload.EffectId} part={what} error={error}");
         }
     }
 }
