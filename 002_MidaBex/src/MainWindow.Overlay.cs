@@ -378,7 +378,7 @@ public partial class MainWindow
                     payload.ExecutionCorrelationId,
                     status,
                     payload.RedemptionId,
-                    hardFailed ? result.VisualError : (wasCancelled ? "EMERGENCY_STOP" : null),
+                    wasCancelled ? "EMERGENCY_STOP" : (hardFailed ? result.VisualError : null),
                     fx: new { kind = "overlay", playback_success = status == "completed" ? 1 : 0 });
             }
         }

@@ -220,7 +220,7 @@ public partial class EventAlertWindow : OverlayFrameWindow
         try
         {
             _webViewInit ??= InitWebViewAsync();
-            await _webViewInit.ConfigureAwait(true);
+            await _webViewInit.WaitAsync(ct).ConfigureAwait(true);
             var core = ClipWebView.CoreWebView2;
             core.IsMuted = silent;
             ClipWebView.Visibility = clip.VisualEnabled ? Visibility.Visible : Visibility.Hidden;
