@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using MidaBex.Services;
+using MidaBex.Services.Media;
 
 namespace MidaBex.Tests;
 
@@ -47,7 +48,9 @@ public sealed class AssetCacheTests : IDisposable
     {
         Assert.NotNull(uri);
         Assert.StartsWith("file://", uri);
-        return File.ReadAllBytes(new Uri(uri).LocalPath);
+        // The players open the cached file through LocalMediaPath, so the URI must resolve there.
+        Assert.True(LocalMediaPath.TryResolveExistingFile(uri, out var path));
+        return File.ReadAllBytes(path);
     }
 
     [Fact]
