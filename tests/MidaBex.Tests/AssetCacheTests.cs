@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using MidaBex.Services;
 using MidaBex.Services.Media;
 
@@ -16,13 +15,9 @@ public sealed class AssetCacheTests : IDisposable
 
     public AssetCacheTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Loopback.FreePort();
         _host = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(_host + "/");
-        _listener.Start();
+        Loopback.Start(_listener, port);
         _ = ServeAsync();
         _cache = new AssetCache(_dir, new DiagnosticFileLogger(_dir));
     }

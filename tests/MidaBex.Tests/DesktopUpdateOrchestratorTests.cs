@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using MidaBex.Services;
@@ -97,12 +96,9 @@ public sealed class DesktopUpdateOrchestratorTests : IDisposable
 
         public Peer(int status, byte[] body)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
+            var port = Loopback.FreePort();
+            Url = "http://127.0.0.1:" + port;
+            Loopback.Start(_listener, port);
             _ = Task.Run(async () =>
             {
                 while (true)

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -19,13 +18,8 @@ public sealed class RuntimeClientTests : IAsyncLifetime
 
     public RuntimeClientTests()
     {
-        // HttpListener cannot bind port 0; a port the OS just handed out is free enough for a test.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
+        var port = Loopback.FreePort();
+        Loopback.Start(_listener, port);
         _url = $"ws://127.0.0.1:{port}/ws/desktop";
         _client.Configure(_url, "key-123", "instance-0001");
         _client.StatusChanged += _snapshots.Enqueue;

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using MidaBex.Services.StreamDeckBridge;
 
@@ -16,11 +15,7 @@ public sealed class StreamDeckBridgeTests : IAsyncLifetime
     {
         var router = new StreamDeckBridgeRouter(new StreamDeckBridgeAuthStore(_dir), _host, () => "9.8.7");
         _server = new StreamDeckLoopbackHttpServer(router, _dir);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        await _server.StartAsync(port);
+        await _server.StartAsync(Loopback.FreePort());
         _http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + _server.Port), Timeout = TimeSpan.FromSeconds(10) };
     }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using MidaBex.Models;
 using MidaBex.Services;
@@ -17,13 +16,9 @@ public sealed class TwitchOAuthTests : IDisposable
 
     public TwitchOAuthTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Loopback.FreePort();
         _host = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(_host + "/");
-        _listener.Start();
+        Loopback.Start(_listener, port);
         _ = ServeAsync();
     }
 
