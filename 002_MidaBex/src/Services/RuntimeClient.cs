@@ -185,19 +185,14 @@ public sealed class RuntimeClient
         var ws = _ws;
         if (ws is { State: WebSocketState.Open or WebSocketState.CloseReceived })
         {
-            await _sendLock.WaitAsync().ConfigureAwait(false);
             try
             {
-                await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "client_stop", CancellationToken.None)
+                await CloseOutputAsync(ws, WebSocketCloseStatus.NormalClosure, "client_stop", CancellationToken.None)
                     .ConfigureAwait(false);
             }
             catch
             {
                 // The socket is going away anyway.
-            }
-            finally
-            {
-                _sendLock.Release();
             }
         }
 
@@ -333,15 +328,7 @@ public sealed class RuntimeClient
                     // Answers the server's close so the handshake completes; the status is read after.
                     if (ws.State == WebSocketState.CloseReceived)
                     {
-                        await _sendLock.WaitAsync(ct).ConfigureAwait(false);
-                        try
-                        {
-                            await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", ct).ConfigureAwait(false);
-                        }
-                        finally
-                        {
-                            _sendLock.Release();
-                        }
+                        await CloseOutputAsync(ws, WebSocketCloseStatus.NormalClosure, "", ct).ConfigureAwait(false);
                     }
 
                     return;
@@ -396,16 +383,7 @@ public sealed class RuntimeClient
                 _authRejected = true;
                 var rejected = Publish(t => t.AuthRejected(code, message));
                 Log(DiagnosticSeverity.Error, $"RUNTIME_AUTH_REJECTED {rejected.TechnicalSummary}");
-                await _sendLock.WaitAsync(ct).ConfigureAwait(false);
-                try
-                {
-                    await ws.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "auth_rejected", ct).ConfigureAwait(false);
-                }
-                finally
-                {
-                    _sendLock.Release();
-                }
-
+                await CloseOutputAsync(ws, WebSocketCloseStatus.PolicyViolation, "auth_rejected", ct).ConfigureAwait(false);
                 return;
             case "control":
             case "overlay":
@@ -571,6 +549,20 @@ public sealed class RuntimeClient
         try
         {
             await ws.SendAsync(bytes, WebSocketMessageType.Text, true, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
+    }
+
+    /// <summary>A close frame is a send too, so it takes the send lock.</summary>
+    private async Task CloseOutputAsync(ClientWebSocket ws, WebSocketCloseStatus status, string description, CancellationToken ct)
+    {
+        await _sendLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await ws.CloseOutputAsync(status, description, ct).ConfigureAwait(false);
         }
         finally
         {
