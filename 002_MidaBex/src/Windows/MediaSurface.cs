@@ -70,7 +70,7 @@ internal sealed class MediaSurface : IDisposable
         if (!await Task.Run(() => _adapter.Play(request)).ConfigureAwait(true))
             return (false, "playback_failed");
 
-        if (maxMs <= 0 && IsStillImage(uri))
+        if (maxMs <= 0 && GStreamerPlaybinPlayer.IsStillImageUri(uri))
             maxMs = StillImageFallbackMs;
         try
         {
@@ -88,9 +88,6 @@ internal sealed class MediaSurface : IDisposable
     }
 
     public void Dispose() => _adapter.Dispose();
-
-    private static bool IsStillImage(Uri uri) =>
-        System.IO.Path.GetExtension(uri.AbsolutePath).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".bmp" or ".webp";
 
     /// <summary>Runs on GStreamer's pull thread.</summary>
     private void OnFrame(byte[] pixels, int width, int height, int generation)

@@ -175,7 +175,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
         }
     }
 
-    private static bool IsStillImageUri(Uri uri)
+    internal static bool IsStillImageUri(Uri uri)
     {
         try
         {
