@@ -9,7 +9,7 @@ using MidaBex.Models;
 
 namespace MidaBex.Windows;
 
-public partial class ChatOverlayWindow : Window
+public partial class ChatOverlayWindow : OverlayFrameWindow
 {
     private const int MaxMessages = 50;
     private const string Backdrop = "#B30A1324";
@@ -20,21 +20,16 @@ public partial class ChatOverlayWindow : Window
 
     public Action<string>? UiDiagnosticLog { get; set; }
 
-    public event Action<Rect>? BoundsChanged;
-
     public ChatOverlayWindow()
     {
         InitializeComponent();
-        TextOverlayChrome.Attach(this, bounds => BoundsChanged?.Invoke(bounds));
     }
 
-    public void SetMode(bool edit, bool transparent)
+    public override void SetMode(bool edit, bool transparent)
     {
-        TextOverlayChrome.SetMode(this, edit, transparent);
+        base.SetMode(edit, transparent);
         TextOverlayChrome.ApplyFrame(Frame, edit, transparent, Backdrop);
     }
-
-    public void EnsureTopmost() => TextOverlayChrome.EnsureTopmost(this);
 
     /// <summary>Copied, because the emote service refills its live map during a refresh.</summary>
     public void SetEmotes(IReadOnlyDictionary<string, string> emotes)

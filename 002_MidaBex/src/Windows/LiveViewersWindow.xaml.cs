@@ -3,32 +3,24 @@ using MidaBex.Models;
 
 namespace MidaBex.Windows;
 
-public partial class LiveViewersWindow : Window
+public partial class LiveViewersWindow : OverlayFrameWindow
 {
-    private bool _edit;
-
-    public event Action<Rect>? BoundsChanged;
-
     public LiveViewersWindow()
     {
         InitializeComponent();
-        TextOverlayChrome.Attach(this, bounds => BoundsChanged?.Invoke(bounds));
     }
 
     public void ApplyFromSettings(DesktopSettings settings)
     {
         TextOverlayChrome.ApplyText(Frame, settings.LiveViewersFontFamily, settings.LiveViewersFontColor, settings.LiveViewersFontSize);
-        TextOverlayChrome.ApplyFrame(Frame, _edit, settings.LiveViewersTransparent, settings.LiveViewersBackgroundColor);
+        TextOverlayChrome.ApplyFrame(Frame, EditMode, settings.LiveViewersTransparent, settings.LiveViewersBackgroundColor);
     }
 
     public void SetMode(bool edit, bool transparent, DesktopSettings settings)
     {
-        _edit = edit;
-        TextOverlayChrome.SetMode(this, edit, transparent);
+        SetMode(edit, transparent);
         TextOverlayChrome.ApplyFrame(Frame, edit, transparent, settings.LiveViewersBackgroundColor);
     }
-
-    public void EnsureTopmost() => TextOverlayChrome.EnsureTopmost(this);
 
     public void SetViewers(IReadOnlyList<string> names)
     {
