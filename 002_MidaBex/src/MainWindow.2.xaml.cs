@@ -315,7 +315,7 @@ public partial class MainWindow : Window
             : (settingsHost ?? "").Trim();
         if (string.IsNullOrWhiteSpace(h))
         {
-            return "https://app.overlay-service.example";
+            return ChannelEndpoints.ProductionAppHost;
         }
 
         if (!h.StartsWith("http://", StringComparison.OrdinalIgnoreCase)

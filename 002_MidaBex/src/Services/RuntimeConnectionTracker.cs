@@ -291,7 +291,7 @@ public sealed class RuntimeConnectionTracker
             TechnicalSummary: technical ?? Current.TechnicalSummary,
             AttemptId: _attemptId,
             DiagnosticEnv: RuntimeConnectionDiagnostics.DiagnosticEnvironmentName,
-            WsHostSafe: RuntimeConnectionDiagnostics.SafeHost("wss://desktop-relay.example/ws/desktop"),
+            WsHostSafe: RuntimeConnectionDiagnostics.SafeHost(ChannelEndpoints.ProductionWsUrl),
             AtUtc: DateTimeOffset.UtcNow,
             CloseCode: closeCode ?? Current.CloseCode,
             CloseReason: closeReason ?? Current.CloseReason,
