@@ -136,7 +136,7 @@ public sealed class DesktopSettings
 
             foreach (var prop in doc.RootElement.EnumerateObject())
             {
-                if (!TryReadPercent(prop.Value, out var percent))
+                if (!DesktopMediaPolicy.TryReadVolumePercent(prop.Value, out var percent))
                 {
                     continue;
                 }
@@ -152,30 +152,5 @@ public sealed class DesktopSettings
                 }
             }
         }
-    }
-
-    private static bool TryReadPercent(JsonElement el, out int percent)
-    {
-        percent = 100;
-        if (el.ValueKind == JsonValueKind.Number)
-        {
-            percent = el.TryGetInt32(out var i)
-                ? MediaVolumePolicy.SanitizeVolumePercent(i)
-                : MediaVolumePolicy.SanitizeVolumePercentFromDouble(el.GetDouble());
-            return true;
-        }
-
-        // Numeric strings are whole percents, as DesktopMediaPolicy.ReadItemVolumePercent reads them.
-        if (el.ValueKind == JsonValueKind.String && int.TryParse(
-                el.GetString(),
-                System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture,
-                out var s))
-        {
-            percent = MediaVolumePolicy.SanitizeVolumePercent(s);
-            return true;
-        }
-
-        return false;
     }
 }

@@ -129,27 +129,39 @@ public static class DesktopMediaPolicy
         // An absent property means full item volume.
         if (!root.TryGetProperty("volume_percent", out var el))
             return 100;
+        // Reached for null, bool, unparsable strings or any read failure.
+        return TryReadVolumePercent(el, out var percent) ? percent : 100;
+    }
+
+    /// <summary>
+    /// Reads one volume value as a percent: a number (legacy 0–2 float scale accepted) or a
+    /// numeric string. False for anything else.
+    /// </summary>
+    public static bool TryReadVolumePercent(JsonElement el, out int percent)
+    {
+        percent = 100;
         try
         {
             // Integers are tried before doubles so that whole numbers take the percent path;
             // fractional numbers go through the double sanitizer.
             if (el.ValueKind == JsonValueKind.Number && el.TryGetInt32(out var i))
-                return MediaVolumePolicy.SanitizeVolumePercent(i);
-            if (el.ValueKind == JsonValueKind.Number && el.TryGetDouble(out var d))
-                return MediaVolumePolicy.SanitizeVolumePercentFromDouble(d);
+                percent = MediaVolumePolicy.SanitizeVolumePercent(i);
+            else if (el.ValueKind == JsonValueKind.Number && el.TryGetDouble(out var d))
+                percent = MediaVolumePolicy.SanitizeVolumePercentFromDouble(d);
             // Numeric strings are parsed with the invariant culture, so the result does not depend
             // on machine locale.
-            if (el.ValueKind == JsonValueKind.String &&
+            else if (el.ValueKind == JsonValueKind.String &&
                 int.TryParse(el.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var si))
-                return MediaVolumePolicy.SanitizeVolumePercent(si);
+                percent = MediaVolumePolicy.SanitizeVolumePercent(si);
+            else
+                return false;
+            return true;
         }
         catch
         {
             // default
+            return false;
         }
-
-        // Reached for null, bool, unparsable strings or any read failure.
-        return 100;
     }
 
     public static void LogDecision(MediaPlaybackDecision decision, string? overlayId = null)
