@@ -72,6 +72,21 @@ public sealed class RuntimeClientTests : IAsyncLifetime
         Assert.Equal("W", Assert.Single(Assert.Single(controls).Actions).Key);
     }
 
+    [Theory]
+    [InlineData("0.5", 50)]
+    [InlineData("\"80\"", 80)]
+    public async Task OverlayVolume_IsReadFromTheLegacyScaleAndFromStrings(string volume, int expected)
+    {
+        var overlays = new ConcurrentQueue<OverlayPayload>();
+        _client.OverlayReceived += overlays.Enqueue;
+        var (peer, _) = await ConnectAsync();
+
+        await SendAsync(peer, $$"""{"type":"overlay","event_id":"e4","overlay_id":"ov4","asset_url":"/a.png","sound_asset_url":"","media_kind":"image","duration_ms":3000,"repeat_count":1,"play_sound":true,"app_host":"h","volume_percent":{{volume}}}""");
+
+        Assert.Equal("queued", (await ReceiveAsync(peer)).GetProperty("status").GetString());
+        Assert.Equal(expected, Assert.Single(overlays).VolumePercent);
+    }
+
     [Fact]
     public async Task ChaosDisabled_AcksFailedWithReason_AndRaisesNothing()
     {

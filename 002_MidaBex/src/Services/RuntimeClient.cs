@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using MidaBex.Models;
+using MidaBex.Services.Media;
 
 namespace MidaBex.Services;
 
@@ -449,7 +451,9 @@ public sealed class RuntimeClient
             payload = type switch
             {
                 "control" => root.Deserialize<ControlPayload>(InboundJson),
-                "overlay" => root.Deserialize<OverlayPayload>(InboundJson),
+                "overlay" => ReadWithoutItemVolume<OverlayPayload>(root) is { } item
+                    ? item with { VolumePercent = DesktopMediaPolicy.ReadItemVolumePercent(root) }
+                    : null,
                 _ => ReadEventAlert(root),
             };
         }
@@ -505,10 +509,23 @@ public sealed class RuntimeClient
     /// </summary>
     private EventAlertPayload? ReadEventAlert(JsonElement root)
     {
-        var alert = root.Deserialize<EventAlertPayload>(InboundJson);
+        var alert = ReadWithoutItemVolume<EventAlertPayload>(root);
         var clipUrl = EventAlertClipUrl.ReadNormalizedClipUrl(root, out _);
         Log(DiagnosticSeverity.Info, EventAlertClipUrl.BuildParseLogLines(root, clipUrl));
-        return alert is null ? null : alert with { ClipSccMp4Url = clipUrl };
+        return alert is null
+            ? null
+            : alert with { ClipSccMp4Url = clipUrl, VolumePercent = DesktopMediaPolicy.ReadItemVolumePercent(root) };
+    }
+
+    /// <summary>
+    /// Reads an item without its volume_percent, which may come as a fraction, a legacy 0–2 scale,
+    /// a numeric string or null; DesktopMediaPolicy.ReadItemVolumePercent reads that value instead.
+    /// </summary>
+    private static T? ReadWithoutItemVolume<T>(JsonElement root)
+    {
+        var item = JsonNode.Parse(root.GetRawText())!.AsObject();
+        item.Remove("volume_percent");
+        return item.Deserialize<T>(InboundJson);
     }
 
     /// <summary>
