@@ -81,7 +81,7 @@ public partial class EventAlertWindow : OverlayFrameWindow
             var durationMs = p.DurationMs > 0 ? p.DurationMs : DefaultDurationMs;
             var parts = new List<Task> { Task.Delay(durationMs, ct), PlayClipAsync(p, ct) };
             if (alert.AudioEnabled && p.PlaySound && !string.IsNullOrWhiteSpace(p.SoundUrl))
-                parts.Add(PlaySoundAsync(p.SoundUrl, alert.EffectiveGain, durationMs, ct));
+                parts.Add(PlaySoundAsync(p.SoundUrl, alert, durationMs, ct));
             await Task.WhenAll(parts).ConfigureAwait(true);
             _log?.LogRaidFollow(DiagnosticSeverity.Info, $"ALERT_END kind={p.Kind} user={p.UserLogin}");
         }
@@ -138,9 +138,9 @@ public partial class EventAlertWindow : OverlayFrameWindow
     private static ImageSource? LoadImage(string? url) =>
         Uri.TryCreate(url?.Trim(), UriKind.Absolute, out var uri) ? new BitmapImage(uri) : null;
 
-    private async Task PlaySoundAsync(string soundUrl, double gain, int durationMs, CancellationToken ct)
+    private async Task PlaySoundAsync(string soundUrl, MediaPlaybackDecision alert, int durationMs, CancellationToken ct)
     {
-        var (_, error) = await _sound.PlayAsync(soundUrl, false, true, gain, durationMs, ct).ConfigureAwait(true);
+        var (_, error) = await _sound.PlayAsync(soundUrl, false, true, alert, durationMs, ct).ConfigureAwait(true);
         if (error != null)
             _log?.LogRaidFollow(DiagnosticSeverity.Warn, $"ALERT_SOUND_ERR error={error}");
     }
@@ -172,17 +172,17 @@ public partial class EventAlertWindow : OverlayFrameWindow
         if (clip.SkipEntirely)
             return;
 
-        if (mp4Url != null && await TryPlayMp4Async(mp4Url, p.RaidClipId, hasEmbed, clip, ct).ConfigureAwait(true))
+        // A new-clip alert previews the clip silently, from either source; raid and shoutout clips
+        // play with sound.
+        var silent = isClipKind || !clip.AudioEnabled;
+        if (mp4Url != null && await TryPlayMp4Async(mp4Url, p.RaidClipId, hasEmbed, clip, !silent, ct).ConfigureAwait(true))
             return;
         if (hasEmbed)
-        {
-            // A new-clip alert previews the clip silently; raid and shoutout clips play with sound.
-            var silent = isClipKind || !clip.AudioEnabled;
             await PlayEmbedAsync(embedUrl!, silent, clip, p.RaidClipDurationMs ?? p.DurationMs, ct).ConfigureAwait(true);
-        }
     }
 
-    private async Task<bool> TryPlayMp4Async(string mp4Url, string? clipId, bool hasEmbed, MediaPlaybackDecision clip, CancellationToken ct)
+    private async Task<bool> TryPlayMp4Async(
+        string mp4Url, string? clipId, bool hasEmbed, MediaPlaybackDecision clip, bool audio, CancellationToken ct)
     {
         string? local = null;
         try
@@ -198,7 +198,7 @@ public partial class EventAlertWindow : OverlayFrameWindow
             }
 
             _log?.LogRaidFollow(DiagnosticSeverity.Info, $"CLIP_PLAY source=mp4 host={EventAlertClipUrl.HostOnlyForLog(mp4Url)} clip_id={clipId}");
-            var (started, error) = await _clip.PlayAsync(local, clip.VisualEnabled, clip.AudioEnabled, clip.EffectiveGain, 0, ct)
+            var (started, error) = await _clip.PlayAsync(local, clip.VisualEnabled, audio, clip, 0, ct)
                 .ConfigureAwait(true);
             if (!started || error != null)
                 LogClip("Clip fallback: playback failed", error ?? string.Empty, hasEmbed);

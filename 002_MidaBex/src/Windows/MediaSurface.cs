@@ -40,7 +40,7 @@ internal sealed class MediaSurface : IDisposable
     /// <paramref name="ct"/> is cancelled. Started is false when the engine refused the item.
     /// </summary>
     public async Task<(bool Started, string? Error)> PlayAsync(
-        string pathOrUrl, bool visual, bool audio, double gain, int maxMs, CancellationToken ct)
+        string pathOrUrl, bool visual, bool audio, MediaPlaybackDecision decision, int maxMs, CancellationToken ct)
     {
         Uri uri;
         // Missing local files must not reach GStreamer; remote assets go as their URL.
@@ -60,7 +60,7 @@ internal sealed class MediaSurface : IDisposable
             Uri = uri,
             WantVisual = wantVisual,
             WantAudio = audio,
-            EffectiveGain = gain,
+            EffectiveGain = decision.EffectiveGain,
             OnVideoFrame = wantVisual ? (pixels, w, h) => OnFrame(pixels, w, h, generation) : null,
             OnEnded = () => ended.TrySetResult(null),
             OnError = error => ended.TrySetResult(error),
@@ -72,6 +72,15 @@ internal sealed class MediaSurface : IDisposable
 
         if (maxMs <= 0 && GStreamerPlaybinPlayer.IsStillImageUri(uri))
             maxMs = StillImageFallbackMs;
+        // Playing audio follows volume and mute changes, including any made while it started;
+        // media started without audio stays at gain 0.
+        void FollowVolume() => _adapter.SetGain(DesktopMediaPolicy.Resolve(decision.Category, decision.ItemVolumePercent).EffectiveGain);
+        if (audio)
+        {
+            DesktopMediaPolicy.Changed += FollowVolume;
+            FollowVolume();
+        }
+
         try
         {
             var timer = Task.Delay(maxMs > 0 ? maxMs : Timeout.Infinite, ct);
@@ -80,6 +89,7 @@ internal sealed class MediaSurface : IDisposable
         }
         finally
         {
+            DesktopMediaPolicy.Changed -= FollowVolume;
             _playGeneration++;
             await Task.Run(_adapter.Stop).ConfigureAwait(true);
             if (_target != null)

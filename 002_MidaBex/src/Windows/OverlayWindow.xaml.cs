@@ -87,7 +87,7 @@ public partial class OverlayWindow : OverlayFrameWindow
         DesktopMediaPolicy.LogDecision(decision);
         if (!IsVisible)
             Show();
-        await _spinner.PlayAsync(assetPathOrUrl, decision.VisualEnabled, decision.AudioEnabled, decision.EffectiveGain, 0, _clearCts.Token)
+        await _spinner.PlayAsync(assetPathOrUrl, decision.VisualEnabled, decision.AudioEnabled, decision, 0, _clearCts.Token)
             .ConfigureAwait(true);
     }
 
@@ -140,9 +140,9 @@ public partial class OverlayWindow : OverlayFrameWindow
             if (showVisual && celebrate)
                 visualTask = PlayCelebrationAsync(durationMs > 0 ? durationMs : CelebrationFallbackMs, ct);
             else if (showVisual)
-                visualTask = _visual.PlayAsync(asset!, true, decision.AudioEnabled, decision.EffectiveGain, durationMs, ct);
+                visualTask = _visual.PlayAsync(asset!, true, decision.AudioEnabled, decision, durationMs, ct);
             var soundTask = playAudio
-                ? _sound.PlayAsync(soundSource!, false, true, decision.EffectiveGain, durationMs, ct)
+                ? _sound.PlayAsync(soundSource!, false, true, decision, durationMs, ct)
                 : null;
 
             if (visualTask != null)

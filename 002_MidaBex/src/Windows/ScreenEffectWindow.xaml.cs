@@ -57,10 +57,10 @@ public partial class ScreenEffectWindow : Window
         try
         {
             var visual = decision.VisualEnabled && !string.IsNullOrWhiteSpace(payload.AssetUrl)
-                ? _visual.PlayAsync(payload.AssetUrl, true, decision.AudioEnabled, decision.EffectiveGain, durationMs, ct)
+                ? _visual.PlayAsync(payload.AssetUrl, true, decision.AudioEnabled, decision, durationMs, ct)
                 : null;
             var sound = decision.AudioEnabled && !string.IsNullOrWhiteSpace(payload.SoundUrl)
-                ? _sound.PlayAsync(payload.SoundUrl, false, true, decision.EffectiveGain, durationMs, ct)
+                ? _sound.PlayAsync(payload.SoundUrl, false, true, decision, durationMs, ct)
                 : null;
             await Task.Delay(durationMs, ct).ConfigureAwait(true);
             await LogErrorAsync(visual, "asset").ConfigureAwait(true);

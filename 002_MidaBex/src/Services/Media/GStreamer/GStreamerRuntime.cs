@@ -26,7 +26,12 @@ public static class GStreamerRuntime
             _attempted = true;
             foreach (var dir in CandidateBinDirectories())
             {
-                if (!Directory.Exists(dir) || !GStreamerNative.TryResolveFromDirectory(dir))
+                if (!Directory.Exists(dir))
+                    continue;
+                // A DLL loaded by full path looks for its own dependencies on the DLL search path,
+                // not in its folder, so this bin folder goes first on this process's PATH.
+                Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+                if (!GStreamerNative.TryResolveFromDirectory(dir))
                     continue;
                 try
                 {
