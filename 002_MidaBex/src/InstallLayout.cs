@@ -20,7 +20,7 @@ public static class InstallLayout
     public const string BetaAppId = "{2F8E4C91-7A3D-4B56-9E1F-6C0D5E4A7B2C}";
 
     /// <summary>Publisher folder under <c>%LocalAppData%</c> for production.</summary>
-    public const string ProductionPublisherFolder = "DrabeNix";
+    public const string ProductionPublisherFolder = "ZensaZaControls";
 
     /// <summary>Product folder under the production publisher.</summary>
     public const string ProductionProductFolder = "MidaBex";
@@ -29,10 +29,10 @@ public static class InstallLayout
     public const string ProductionMainExeFileName = "MidaBex.exe";
 
     /// <summary>Publisher folder under <c>%LocalAppData%</c> for Beta (kept distinct from Production so the two never collide).</summary>
-    public const string BetaPublisherFolder = "DrabeNixBeta";
+    public const string BetaPublisherFolder = "ZensaZaControlsBeta";
 
     /// <summary>Product folder under the Beta publisher.</summary>
-    public const string BetaProductFolder = "Beta DrabeNix Desktop";
+    public const string BetaProductFolder = "Beta ZensaZa Controls Desktop";
 
     /// <summary>Main exe file name in the Beta install root.</summary>
     public const string BetaMainExeFileName = "MidaBexBeta.exe";
@@ -41,9 +41,9 @@ public static class InstallLayout
     public const string LegacyIncorrectNospaceProductFolder = "MidaBex";
 
     /// <summary>
-    /// Legacy product folder under <c>%ProgramFiles%</c> (<c>%ProgramFiles%\DrabeNix\</c>).
+    /// Legacy product folder under <c>%ProgramFiles%</c> (<c>%ProgramFiles%\ZensaZa Controls\</c>).
     /// </summary>
-    public const string LegacyProgramFilesProductFolder = "DrabeNix";
+    public const string LegacyProgramFilesProductFolder = "ZensaZa Controls";
 
     /// <summary>
     /// Legacy per-user install folder (<c>…\ZensaZaControls\MidaBex RC-1.02.01\</c>).
@@ -64,7 +64,7 @@ public static class InstallLayout
 
     /// <summary>
     /// Read on every access and never cached. All per-user paths below are built from it, e.g.
-    /// InstalledMainExe is this folder + DrabeNix\MidaBex\MidaBex.exe.
+    /// InstalledMainExe is this folder + ZensaZaControls\MidaBex\MidaBex.exe.
     /// </summary>
     public static string LocalAppDataRoot =>
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -85,7 +85,7 @@ public static class InstallLayout
     public static string ProductionCanonicalExe =>
         Path.Combine(ProductionCanonicalRoot, ProductionMainExeFileName);
 
-    /// <summary>Beta per-user install root (<c>%LocalAppData%\ZensaZaControlsBeta\Beta DrabeNix Desktop</c>).</summary>
+    /// <summary>Beta per-user install root (<c>%LocalAppData%\ZensaZaControlsBeta\Beta ZensaZa Controls Desktop</c>).</summary>
     public static string BetaCanonicalRoot =>
         Path.Combine(LocalAppDataRoot, BetaPublisherFolder, BetaProductFolder);
 
@@ -115,7 +115,7 @@ public static class InstallLayout
     public static string OtherEnvironmentExe => BetaCanonicalExe;
 
     /// <summary>
-    /// Legacy machine-wide install root: <c>%ProgramFiles%\DrabeNix</c>.
+    /// Legacy machine-wide install root: <c>%ProgramFiles%\ZensaZa Controls</c>.
     /// </summary>
     public static string ProgramFilesInstallRoot =>
         Path.Combine(ProgramFilesRoot, LegacyProgramFilesProductFolder);
