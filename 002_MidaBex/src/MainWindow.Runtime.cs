@@ -45,7 +45,6 @@ public partial class MainWindow
     {
         _topmostTimer.Stop();
         _twitchRefreshTimer.Stop();
-        _inputExecutor.EmergencyStopOperations();
         try
         {
             await StopStreamDeckBridgeAsync().ConfigureAwait(true);
@@ -58,6 +57,9 @@ public partial class MainWindow
         }
         finally
         {
+            // Inputs are released after the runtime stops, so an ordinary exit does not ack the
+            // queued controls as canceled; the session loss leaves them for the runtime to reopen.
+            _inputExecutor.EmergencyStopOperations();
             _overlayWindow.Close();
             _eventAlertWindow.Close();
             _screenEffectWindow.Close();
