@@ -3,12 +3,11 @@ using MidaBex.Models;
 namespace MidaBex.Services;
 
 /// <summary>
-/// The endpoints and update channel compiled into this build (production). Endpoints are fixed
+/// The endpoints compiled into this build (production). Endpoints are fixed
 /// defaults unless a valid URL is written in settings.json.
 /// </summary>
 public static class ChannelEndpoints
 {
-    public const ReleaseChannel Channel = ReleaseChannel.Production;
     public const string ProductionAppHost = "https://app.overlay-service.example";
     public const string ProductionWsUrl = "wss://desktop-relay.example/ws/desktop";
 

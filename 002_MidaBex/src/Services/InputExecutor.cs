@@ -76,11 +76,7 @@ public sealed class InputExecutor
     public void ApplyOwnership(ExecutionOwnershipPayload payload)
     {
         var lease = new ExecutionOwnershipLease(payload, Environment.TickCount64);
-        _leases.AddOrUpdate(payload.ExecutionId, lease, (_, old) =>
-        {
-            lease.Started = old.Started;
-            return lease;
-        });
+        _leases[payload.ExecutionId] = lease;
         if (lease.Granted)
         {
             return;

@@ -42,7 +42,7 @@ public sealed class TwitchIrcClient : IAsyncDisposable
     }
     public event Action<ChatMessagePayload>? MessageReceived;
     /// <summary>Twitch's IRC WebSocket; tests point it at a loopback peer.</summary>
-    public Uri ServerUri { get; init; } = new("wss://irc-ws.chat.twitch.tv:443");
+    internal Uri ServerUri { get; init; } = new("wss://irc-ws.chat.twitch.tv:443");
     public event Action? AuthenticationRejected;
 
     // Optional hooks (so MainWindow can log+copy)
