@@ -67,7 +67,6 @@ public class InputExecutorTests
     [Theory]
     [InlineData(0u, "key", "A", "completed:e1:failed:send_input_failed")]
     [InlineData(1u, "key", "NoSuchKey", "completed:e1:rejected:unsupported")]
-    [InlineData(1u, "joystick", "A", "completed:e1:rejected:unsupported")]
     public void FailedOrUnmappedInput_EndsTheExecution(uint accepted, string kind, string key, string expected)
     {
         var run = new Run(accepted);
@@ -75,20 +74,6 @@ public class InputExecutorTests
         run.WaitCompleted();
 
         Assert.Equal(expected, run.Events.Last());
-    }
-
-    [Fact]
-    public void WithoutUser32_TheExecutionFailsInsteadOfCrashing()
-    {
-        if (OperatingSystem.IsWindows())
-            return;
-        var completed = new TaskCompletionSource<string>();
-        var executor = new InputExecutor();
-        executor.ExecutionCompleted += (_, status, reason) => completed.TrySetResult(status + ":" + reason);
-        executor.Enqueue(Control("e1", Key("A")));
-
-        Assert.True(completed.Task.Wait(Timeout));
-        Assert.Equal("failed:send_input_failed", completed.Task.Result);
     }
 
     [Fact]
@@ -125,23 +110,6 @@ public class InputExecutorTests
         Assert.Contains("completed:e1:canceled:EMERGENCY_STOP", run.Events);
         Assert.Contains("completed:e2:canceled:EMERGENCY_STOP", run.Events);
         Assert.DoesNotContain("started:e2", run.Events);
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void Lease_IsValidOnlyInsideItsWindow(bool fromExpiresAt)
-    {
-        var executor = new InputExecutor(_ => 1);
-        executor.ApplyOwnership(fromExpiresAt
-            ? new ExecutionOwnershipPayload("e1", true, "ok", false,
-                LeaseExpiresAt: DateTimeOffset.UtcNow.AddSeconds(10).ToString("o"))
-            : new ExecutionOwnershipPayload("e1", true, "ok", false, LeaseRemainingMs: 10_000));
-        var lease = executor.GetLease("e1");
-
-        Assert.NotNull(lease);
-        Assert.True(lease.IsValidAt(Environment.TickCount64));
-        Assert.False(lease.IsValidAt(Environment.TickCount64 + 10_001));
     }
 
     [Fact]

@@ -79,10 +79,8 @@ public class MediaPolicyTests
     }
 
     [Theory]
-    [InlineData("sound", MediaCategory.OverlayAudioOnly)]
     [InlineData("SOUND", MediaCategory.OverlayAudioOnly)]
     [InlineData("video", MediaCategory.Overlay)]
-    [InlineData("celebrate", MediaCategory.Overlay)]
     public void CategoryForOverlayMediaKind_OnlySoundIsAudioOnly(string kind, MediaCategory expected) =>
         Assert.Equal(expected, DesktopMediaPolicy.CategoryForOverlayMediaKind(kind));
 

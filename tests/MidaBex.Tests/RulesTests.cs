@@ -19,7 +19,7 @@ public sealed class RulesTests
         gate.Enable();
         Assert.False(gate.TryRejectBecauseDisabled());
         Assert.Equal(new ChaosExecutionSnapshot(true, 0), gate.Snapshot());
-        Assert.True(changes >= 2);
+        Assert.Equal(4, changes);
     }
 
     [Fact]

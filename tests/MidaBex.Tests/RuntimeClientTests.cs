@@ -88,6 +88,30 @@ public sealed class RuntimeClientTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AlertEffectSpinnerAndViewerFrames_AreRaisedOnceWithTheirValues()
+    {
+        var raised = new ConcurrentQueue<string>();
+        _client.EventAlertReceived += a => raised.Enqueue($"alert:{a.Kind}:{a.UserName}:{a.Viewers}:{a.ClipSccMp4Url}:{a.VolumePercent}");
+        _client.ScreenEffectReceived += e => raised.Enqueue($"effect:{e.EffectId}:{e.DurationMs}:{e.Message}:{e.AssetUrl}");
+        _client.ChaosSpinnerReceived += url => raised.Enqueue("spinner:" + url);
+        _client.ViewerCountReceived += count => raised.Enqueue("count:" + count);
+        _client.LiveViewersReceived += viewers => raised.Enqueue("live:" + string.Join(",", viewers));
+        var (peer, _) = await ConnectAsync();
+
+        await SendAsync(peer, """{"type":"event_alert","event_id":"a1","kind":"raid","user_name":"Raider","viewers":5,"clipMp4Url":" https://c/1.mp4 ","volume_percent":0.4}""");
+        await SendAsync(peer, """{"type":"screen_effect","effect_id":"shake","duration_ms":1500,"message":"Boom","asset_url":"/fx.webm","app_host":"h"}""");
+        await SendAsync(peer, """{"type":"chaos_spinner","asset_url":"/wheel.webm"}""");
+        await SendAsync(peer, """{"type":"viewer_count","count":42}""");
+        await SendAsync(peer, """{"type":"live_viewers","viewers":["ann","bob"]}""");
+
+        Assert.Equal("queued", (await ReceiveAsync(peer)).GetProperty("status").GetString());
+        await WaitUntil(() => raised.Count == 5);
+        Assert.Equal(
+            new[] { "alert:raid:Raider:5:https://c/1.mp4:40", "effect:shake:1500:Boom:/fx.webm", "spinner:/wheel.webm", "count:42", "live:ann,bob" },
+            raised);
+    }
+
+    [Fact]
     public async Task ChaosDisabled_AcksFailedWithReason_AndRaisesNothing()
     {
         var raised = 0;

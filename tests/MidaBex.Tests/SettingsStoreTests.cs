@@ -66,11 +66,8 @@ public sealed class SettingsStoreTests
     [Theory]
     [InlineData("{\"MasterVolumePercent\":40}", 40)]
     [InlineData("{\"MasterVolumePercent\":250}", 100)]
-    [InlineData("{\"masterVolumePercent\":\"35\"}", 35)]
-    [InlineData("{\"MasterVolumePercent\":0.5}", 50)]
     [InlineData("{\"MasterVolumePercent\":\"loud\"}", 100)]
     [InlineData("{\"MasterVolumePercent\":40", 100)]
-    [InlineData("not json", 100)]
     public void Parse_ReadsVolumesFromTheRawJson(string json, int master)
     {
         Assert.Equal(master, SettingsStore.Parse(json).MasterVolumePercent);

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
-using System.Text.Json;
 using MidaBex.Models;
 using MidaBex.Services;
 
@@ -34,26 +33,60 @@ public class TwitchChatTests
     }
 
     [Fact]
-    public void BttvAndSevenTvMerge_LaterEntryWinsAndUrlsAreBuilt()
+    public async Task Login_SendsPassNickAndJoin_AnswersPing_AndRaisesARejectedLogin()
     {
-        var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        using var bttv = JsonDocument.Parse("""
-            {"channelEmotes":[{"id":"c1","code":"catJAM"},{"id":"c2","code":"Same"},{"id":"","code":"NoId"}],
-             "sharedEmotes":[{"id":"s1","code":"same"}]}
-            """);
-        using var seventv = JsonDocument.Parse("""
-            [{"name":"catJAM","data":{"host":{"url":"//cdn.7tv.app/emote/a","files":[{"name":"1x.webp"},{"name":"2x.webp"}]}}},
-             {"name":"OnlyOne","data":{"host":{"url":"https://cdn.7tv.app/emote/b","files":[{"name":"1x.png"}]}}},
-             {"name":"NoHost","data":{}}]
-            """);
+        var port = Loopback.FreePort();
+        using var listener = new HttpListener();
+        Loopback.Start(listener, port);
+        var rejected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        await using var client = new TwitchIrcClient { ServerUri = new Uri($"ws://127.0.0.1:{port}/") };
+        client.AuthenticationRejected += () => rejected.TrySetResult();
+        await client.StartAsync(" Streamer", "token");
+        var ws = await AcceptAsync(listener);
 
-        // Same order as the refresh: BTTV first, 7TV after it.
-        EmoteService.MergeBttvUserJson(bttv.RootElement, map);
-        EmoteService.Merge7TvEmoteArrayIntoMap(seventv.RootElement, map);
+        Assert.Equal("PASS oauth:token", await ReadLineAsync(ws));
+        Assert.Equal("NICK streamer", await ReadLineAsync(ws));
+        Assert.StartsWith("CAP REQ ", await ReadLineAsync(ws));
+        Assert.Equal("JOIN #streamer", await ReadLineAsync(ws));
+        await SendAsync(ws, "PING :tmi.twitch.tv\r\n");
+        Assert.Equal("PONG :tmi.twitch.tv", await ReadLineAsync(ws));
+        await SendAsync(ws, ":tmi.twitch.tv NOTICE * :Login authentication failed\r\n");
+        await rejected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task EmoteRefresh_MergesBttvFfzAnd7Tv_LaterProviderWins()
+    {
+        var answers = new Dictionary<string, string>
+        {
+            ["https://api.betterttv.net/3/cached/users/twitch/streamer"] =
+                """{"channelEmotes":[{"id":"c1","code":"catJAM"},{"id":"c2","code":"Same"},{"id":"","code":"NoId"}],"sharedEmotes":[{"id":"s1","code":"same"}]}""",
+            ["https://api.betterttv.net/3/cached/emotes/global"] = """[{"id":"g1","code":"Global"}]""",
+            ["https://api.frankerfacez.com/v1/room/streamer"] =
+                """{"sets":{"7":{"emoticons":[{"name":"Global","urls":{"1":"//cdn.ffz/g/1"}},{"name":"Ffz","urls":{"1":"//cdn.ffz/f/1","2":"https://cdn.ffz/f/2"}}]}}}""",
+            ["https://7tv.io/v3/emote-sets/global"] =
+                """{"emotes":[{"name":"OnlyOne","data":{"host":{"url":"https://cdn.7tv.app/emote/b","files":[{"name":"1x.png"}]}}}]}""",
+            ["https://7tv.io/v3/users/twitch/streamer"] =
+                """{"emote_set":{"emotes":[{"name":"catJAM","data":{"host":{"url":"//cdn.7tv.app/emote/a","files":[{"name":"1x.webp"},{"name":"2x.webp"}]}}},{"name":"NoHost","data":{}}]}}""",
+        };
+        using var http = new HttpClient(new AnswerHandler(answers));
+        var emotes = new EmoteService(http);
+
+        await emotes.RefreshAsync("@Streamer ", null, null, CancellationToken.None);
 
         Assert.Equal(
-            "OnlyOne=https://cdn.7tv.app/emote/b/1x.png Same=https://cdn.betterttv.net/emote/s1/2x catJAM=https://cdn.7tv.app/emote/a/2x.webp",
-            string.Join(" ", map.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value)));
+            "Ffz=https://cdn.ffz/f/2 Global=https://cdn.ffz/g/1 OnlyOne=https://cdn.7tv.app/emote/b/1x.png " +
+            "Same=https://cdn.betterttv.net/emote/s1/2x catJAM=https://cdn.7tv.app/emote/a/2x.webp",
+            string.Join(" ", emotes.Current.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value)));
+    }
+
+    /// <summary>Plays the emote providers: answers a known URL with its JSON, anything else with 404.</summary>
+    private sealed class AnswerHandler(Dictionary<string, string> answers) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(answers.TryGetValue(request.RequestUri!.AbsoluteUri, out var json)
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) }
+                : new HttpResponseMessage(HttpStatusCode.NotFound));
     }
 
     /// <summary>
@@ -78,9 +111,8 @@ public class TwitchChatTests
         };
         await client.StartAsync("streamer", "token");
 
-        var context = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
-        var ws = (await context.AcceptWebSocketAsync(null)).WebSocket;
-        await ws.SendAsync(Encoding.UTF8.GetBytes(frame), WebSocketMessageType.Text, true, CancellationToken.None);
+        var ws = await AcceptAsync(listener);
+        await SendAsync(ws, frame);
         // Reads the client's login lines and answers its close, so disposing the client ends cleanly.
         _ = Task.Run(async () =>
         {
@@ -100,5 +132,22 @@ public class TwitchChatTests
 
         await sentinelSeen.Task.WaitAsync(TimeSpan.FromSeconds(10));
         return received;
+    }
+
+    private static async Task<WebSocket> AcceptAsync(HttpListener listener)
+    {
+        var context = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        return (await context.AcceptWebSocketAsync(null)).WebSocket;
+    }
+
+    private static Task SendAsync(WebSocket ws, string text)
+        => ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
+
+    /// <summary>The client sends each IRC line as its own message.</summary>
+    private static async Task<string> ReadLineAsync(WebSocket ws)
+    {
+        var buffer = new byte[4096];
+        var result = await ws.ReceiveAsync(buffer, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(5));
+        return Encoding.UTF8.GetString(buffer, 0, result.Count).TrimEnd('\r', '\n');
     }
 }

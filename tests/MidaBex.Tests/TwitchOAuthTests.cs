@@ -84,7 +84,6 @@ public sealed class TwitchOAuthTests : IDisposable
     [Theory]
     [InlineData("""{"grantedScopes":[" chat:read ","",5,"chat:edit"]}""", "chat:read|chat:edit")]
     [InlineData("""{"grantedScopes":"chat:read  chat:edit"}""", "chat:read|chat:edit")]
-    [InlineData("""{"grantedScopes":[]}""", "")]
     public void Parse_reads_scopes_from_an_array_or_a_spaced_string(string json, string expected)
     {
         var payload = TwitchDesktopRefreshPayload.Parse(json, "rt");

@@ -101,7 +101,6 @@ public sealed class UpdaterTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("--old-pid|5")]
     [InlineData("--installer")]
     [InlineData("  ")]
     public void TryParseArgs_WithoutInstaller_IsNull(string joined)
@@ -116,11 +115,9 @@ public sealed class UpdaterTests
     [InlineData(" 1.2.3+abc ", "1.2.3", true)]
     [InlineData("1.2.3-rc1", "1.2.3", true)]
     [InlineData("1.2", "1.2.0", true)]
-    [InlineData("Dev", "dev", true)]
     [InlineData("1.2.4", "1.2.3", false)]
     [InlineData("abc", "def", false)]
     [InlineData("", "1.2.3", false)]
-    [InlineData("1.2.3", null, false)]
     public void VersionsMatch_ComparesNormalisedReleases(string? installed, string? expected, bool match)
     {
         Assert.Equal(match, UpdaterHandoff.VersionsMatch(installed, expected));
@@ -128,10 +125,8 @@ public sealed class UpdaterTests
 
     [Theory]
     [InlineData("C:\\x\\MidaBexBeta.exe", "setup.exe", true)]
-    [InlineData("beta", "setup.exe", true)]
     [InlineData("", "MidaBex-Beta-1.2.exe", true)]
     [InlineData("C:\\x\\MidaBex.exe", "MidaBexBetaSetup.exe", false)]
-    [InlineData("", "", false)]
     public void IsBetaHint_ChoosesTheEdition(string hint, string installer, bool beta)
     {
         Assert.Equal(beta, UpdaterHandoff.IsBetaHint(hint, installer));

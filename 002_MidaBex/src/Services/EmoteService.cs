@@ -322,7 +322,7 @@ public sealed class EmoteService
         }
     }
 
-    internal static void Merge7TvEmoteArrayIntoMap(JsonElement emotesArray, Dictionary<string, string> map)
+    private static void Merge7TvEmoteArrayIntoMap(JsonElement emotesArray, Dictionary<string, string> map)
     {
         foreach (var e in emotesArray.EnumerateArray())
         {
