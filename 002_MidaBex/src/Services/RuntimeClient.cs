@@ -518,8 +518,8 @@ public sealed class RuntimeClient
     }
 
     /// <summary>
-    /// Reads an item without its volume_percent, which may come as a fraction, a legacy 0–2 scale,
-    /// a numeric string or null; DesktopMediaPolicy.ReadItemVolumePercent reads that value instead.
+    /// Reads an item without its volume_percent, which may come on the legacy 0–2 scale, as a
+    /// numeric string or as null; DesktopMediaPolicy.ReadItemVolumePercent reads that value instead.
     /// </summary>
     private static T? ReadWithoutItemVolume<T>(JsonElement root)
     {
