@@ -39,8 +39,8 @@ internal static class GStreamerNative
     // GstMessageType
     internal const uint GstMessageEos = 1 << 0;
     internal const uint GstMessageError = 1 << 1;
-    internal const uint GstMessageStateChanged = 1 << 10;
-    internal const uint GstMessageAsyncDone = 1 << 14;
+    internal const uint GstMessageStateChanged = 1 << 6;
+    internal const uint GstMessageAsyncDone = 1 << 21;
 
     // GstClockTime sentinel
     internal const ulong GstClockTimeNone = 0xFFFFFFFFFFFFFFFFUL;
@@ -118,6 +118,10 @@ internal static class GStreamerNative
     internal delegate void GstObjectUnrefFn(nint obj);
     internal static GstObjectUnrefFn? GstObjectUnref;
 
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate nint GstObjectRefSinkFn(nint obj);
+    internal static GstObjectRefSinkFn? GstObjectRefSink;
+
     // ---- caps ----
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate nint GstCapsFromStringFn([MarshalAs(UnmanagedType.LPUTF8Str)] string caps);
@@ -176,7 +180,7 @@ internal static class GStreamerNative
     internal static GstAppSinkSetCapsFn? GstAppSinkSetCaps;
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate void GstAppSinkSetEmitSignalsFn(nint appsink, [MarshalAs(UnmanagedType.I1)] bool emit);
+    internal delegate void GstAppSinkSetEmitSignalsFn(nint appsink, [MarshalAs(UnmanagedType.Bool)] bool emit);
     internal static GstAppSinkSetEmitSignalsFn? GstAppSinkSetEmitSignals;
 
     /// <summary>
@@ -301,6 +305,7 @@ internal static class GStreamerNative
             // If the gst export is missing, g_object_unref is used instead. GstObject derives from
             // GObject, so both drop one reference.
             GstObjectUnref = Load<GstObjectUnrefFn>(_gstModule, "gst_object_unref") ?? LoadDelegate<GstObjectUnrefFn>(_gobjectModule, "g_object_unref");
+            GstObjectRefSink = Load<GstObjectRefSinkFn>(_gstModule, "gst_object_ref_sink");
             GstCapsFromString = Load<GstCapsFromStringFn>(_gstModule, "gst_caps_from_string");
             GstCapsGetStructure = Load<GstCapsGetStructureFn>(_gstModule, "gst_caps_get_structure");
             GstStructureGetInt = Load<GstStructureGetIntFn>(_gstModule, "gst_structure_get_int");

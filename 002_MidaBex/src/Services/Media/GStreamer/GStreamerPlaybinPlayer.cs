@@ -279,9 +279,9 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
             var parseMsg = "parse_launch error";
             try
             {
-                // The message pointer is read at offset 16 on 64-bit and 8 on 32-bit. This is its
-                // place in the GError layout, after the domain and code fields.
-                var msgPtr = Marshal.ReadIntPtr(parseError, nint.Size == 8 ? 16 : 8);
+                // The message pointer is read at offset 8 on 64-bit and 32-bit alike: GError's
+                // domain and code fields are 4 bytes each.
+                var msgPtr = Marshal.ReadIntPtr(parseError, 8);
                 if (msgPtr != nint.Zero)
                     parseMsg = Marshal.PtrToStringUTF8(msgPtr) ?? parseMsg;
             }
@@ -401,7 +401,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
             var parseMsg = "parse_bin error";
             try
             {
-                var msgPtr = Marshal.ReadIntPtr(parseError, nint.Size == 8 ? 16 : 8);
+                var msgPtr = Marshal.ReadIntPtr(parseError, 8);
                 if (msgPtr != nint.Zero)
                     parseMsg = Marshal.PtrToStringUTF8(msgPtr) ?? parseMsg;
             }
@@ -449,6 +449,9 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
             GStreamerRuntime.Log("appsink factory_make failed");
             return false;
         }
+
+        // playbin takes its own reference, so this one is ours for DestroyPipelineLocked to drop.
+        GStreamerNative.GstObjectRefSink?.Invoke(_appsink);
 
         GStreamerNative.SetPropertyBoolean(_appsink, "emit-signals", false);
         GStreamerNative.SetPropertyBoolean(_appsink, "sync", true);
@@ -778,7 +781,7 @@ public sealed class GStreamerPlaybinPlayer : IDisposable
                 GStreamerNative.GstMessageParseError(msg, out var gerror, out var debug);
                 if (gerror != nint.Zero)
                 {
-                    var msgPtr = Marshal.ReadIntPtr(gerror, nint.Size == 8 ? 16 : 8);
+                    var msgPtr = Marshal.ReadIntPtr(gerror, 8);
                     if (msgPtr != nint.Zero)
                         errMsg = Marshal.PtrToStringUTF8(msgPtr) ?? errMsg;
                     GStreamerNative.GErrorFree?.Invoke(gerror);
