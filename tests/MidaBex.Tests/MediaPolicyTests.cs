@@ -3,6 +3,7 @@ using System.Text.Json;
 using MidaBex.Models;
 using MidaBex.Services;
 using MidaBex.Services.Media;
+using MidaBex.Services.Media.Intelligence;
 
 namespace MidaBex.Tests;
 
@@ -144,11 +145,19 @@ public class MediaPolicyTests
         }
     }
 
+    [Fact]
+    public void DefaultAllowlist_AdmitsTheFixturesRootButNotTheRestOfTemp()
+    {
+        var allowlist = MediaPathAllowlist.CreateDefault();
+
+        Assert.True(allowlist.IsAllowed(Path.Combine(MediaIntelligencePaths.DefaultFixturesDirectory, "a.webm")));
+        Assert.False(allowlist.IsAllowed(Path.Combine(Path.GetTempPath(), "a.webm")));
+    }
+
     [Theory]
     [InlineData("https://cdn.example/a.mp4", "https://h", null, "https://cdn.example/a.mp4")]
     [InlineData("/clips/a.mp4", "https://h/", "https://s", "https://h/clips/a.mp4")]
-    [InlineData("/clips/a.mp4", null, "https://s", "https://s/clips/a.mp4")]
-    [InlineData("/clips/a.mp4", " ", "https://s", "/clips/a.mp4")]
+    [InlineData("/clips/a.mp4", " ", "https://s", "https://s/clips/a.mp4")]
     [InlineData("clip.mp4", "https://h", null, "clip.mp4")]
     [InlineData("  ", "https://h", null, null)]
     public void ToAbsolutePlayableUrl_PrefixesSiteRelativePaths(string? url, string? appHost, string? settingsHost, string? expected) =>

@@ -82,9 +82,8 @@ public static class EventAlertClipUrl
             return t;
         if (t.StartsWith("/"))
         {
-            // appHost wins even when it is blank but not null. In that case settingsAppHost is
-            // never used and the path returns unchanged.
-            var host = (appHost ?? settingsAppHost ?? "").Trim().TrimEnd('/');
+            // A blank appHost falls back to settingsAppHost like a missing one.
+            var host = ((string.IsNullOrWhiteSpace(appHost) ? settingsAppHost : appHost) ?? "").Trim().TrimEnd('/');
             if (string.IsNullOrWhiteSpace(host))
                 return t;
             return host + t;

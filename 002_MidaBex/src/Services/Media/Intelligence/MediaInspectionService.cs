@@ -290,7 +290,7 @@ public sealed class MediaInspectionService
     /// </summary>
     private async Task SampleAlphaPlanesAsync(string path, MediaInspectionReport report, CancellationToken ct)
     {
-        report.Video!.FirstFrameAlphaYAvg = await MeasureAlphaYAvgAsync(path, null, ct).ConfigureAwait(false);
+        report.Video!.FirstFrameAlphaYAvg = await MeasureAlphaYAvgAsync(path, report.Video.Codec, null, ct).ConfigureAwait(false);
 
         // Seeks to half the duration but stays at least 0.05 s before the end; clips of 1 s or
         // less get no mid sample. Example: 10 s gives 5.0.
@@ -300,11 +300,11 @@ public sealed class MediaInspectionService
         // Guards against seeking so close to the start that the sample repeats the first frame.
         if (midSeek is > 0.2)
         {
-            report.Video.MidFrameAlphaYAvg = await MeasureAlphaYAvgAsync(path, midSeek, ct).ConfigureAwait(false);
+            report.Video.MidFrameAlphaYAvg = await MeasureAlphaYAvgAsync(path, report.Video.Codec, midSeek, ct).ConfigureAwait(false);
         }
     }
 
-    private async Task<double?> MeasureAlphaYAvgAsync(string path, double? seekSeconds, CancellationToken ct)
+    private async Task<double?> MeasureAlphaYAvgAsync(string path, string? codec, double? seekSeconds, CancellationToken ct)
     {
         var args = new List<string>();
         if (seekSeconds is > 0)
@@ -314,10 +314,14 @@ public sealed class MediaInspectionService
             args.Add(seekSeconds.Value.ToString("0.###", CultureInfo.InvariantCulture));
         }
 
+        args.Add("-hide_banner");
+        // ffmpeg's own VP8 and VP9 decoders drop the WebM alpha layer, so those go through libvpx;
+        // other codecs keep ffmpeg's default decoder.
+        var decoder = codec?.ToLowerInvariant() switch { "vp8" => "libvpx", "vp9" => "libvpx-vp9", _ => null };
+        if (decoder != null)
+            args.AddRange(new[] { "-c:v", decoder });
         args.AddRange(new[]
         {
-            "-hide_banner",
-            "-c:v", "libvpx",
             "-i", path,
             "-frames:v", "1",
             "-vf", "format=rgba,alphaextract,signalstats,metadata=print:key=lavfi.signalstats.YAVG",

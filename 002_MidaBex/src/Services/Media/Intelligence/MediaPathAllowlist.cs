@@ -28,8 +28,6 @@ public sealed class MediaPathAllowlist
         allowlist.AddRoot(MediaIntelligencePaths.AssetCacheDirectory);
         allowlist.AddRoot(MediaIntelligencePaths.DerivativesDirectory);
         allowlist.AddRoot(MediaIntelligencePaths.DefaultFixturesDirectory);
-        // Adding the whole temp folder also covers the fixtures root above it.
-        allowlist.AddRoot(System.IO.Path.GetTempPath());
         return allowlist;
     }
 
