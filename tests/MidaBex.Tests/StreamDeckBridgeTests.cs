@@ -8,13 +8,14 @@ public sealed class StreamDeckBridgeTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("mbx-deck-").FullName;
     private readonly Host _host = new();
+    private StreamDeckBridgeRouter _router = null!;
     private StreamDeckLoopbackHttpServer _server = null!;
     private HttpClient _http = null!;
 
     public async Task InitializeAsync()
     {
-        var router = new StreamDeckBridgeRouter(new StreamDeckBridgeAuthStore(_dir), _host, () => "9.8.7");
-        _server = new StreamDeckLoopbackHttpServer(router, _dir);
+        _router = new StreamDeckBridgeRouter(new StreamDeckBridgeAuthStore(_dir), _host, () => "9.8.7");
+        _server = new StreamDeckLoopbackHttpServer(_router, _dir);
         await _server.StartAsync(Loopback.FreePort());
         _http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + _server.Port), Timeout = TimeSpan.FromSeconds(10) };
     }
@@ -57,6 +58,24 @@ public sealed class StreamDeckBridgeTests : IAsyncLifetime
         Assert.Equal(status, (int)resp.StatusCode);
         Assert.Contains(code, await resp.Content.ReadAsStringAsync());
         Assert.Equal(0, _host.Calls);
+    }
+
+    [Fact]
+    public async Task Pairing_FiveWrongCodesClearTheShownCode()
+    {
+        async Task<string> PostAsync(string path, string? code = null)
+        {
+            using var resp = await _http.PostAsync(path, new StringContent(code == null ? "" : $"{{\"code\":\"{code}\"}}"));
+            return await resp.Content.ReadAsStringAsync();
+        }
+
+        // A matching code would issue a DPAPI-protected token, which needs Windows.
+        await PostAsync("/v1/pair/begin");
+        var code = _router.PeekPairingCodeForTests()!;
+        var wrong = ((int.Parse(code) + 1) % 1_000_000).ToString("D6");
+        for (var i = 0; i < 5; i++)
+            Assert.Contains("PAIRING_REJECTED", await PostAsync("/v1/pair/complete", wrong));
+        Assert.Contains("PAIRING_EXPIRED", await PostAsync("/v1/pair/complete", code));
     }
 
     private sealed class Host : IStreamDeckDesktopHost

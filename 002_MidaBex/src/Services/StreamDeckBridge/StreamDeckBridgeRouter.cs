@@ -206,6 +206,7 @@ public sealed class StreamDeckBridgeRouter
     readonly Queue<DateTimeOffset> _pairBegins = [];
     string? _pairingCode;
     DateTimeOffset _pairingExpiresUtc;
+    int _pairingFailures;
 
     public event Action<string, DateTimeOffset>? PairingCodeIssued;
     public event Action? PairingCompleted;
@@ -427,6 +428,7 @@ public sealed class StreamDeckBridgeRouter
             code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
             _pairingCode = code;
             _pairingExpiresUtc = now.AddSeconds(60);
+            _pairingFailures = 0;
             expires = _pairingExpiresUtc;
         }
         // The UI event runs on the thread pool, outside the lock, and swallows exceptions, so a
@@ -477,7 +479,13 @@ public sealed class StreamDeckBridgeRouter
             if (expectedBytes.Length != actualBytes.Length ||
                 !CryptographicOperations.FixedTimeEquals(expectedBytes, actualBytes))
             {
-                // A wrong guess leaves the code pending, so the user can retry until it expires.
+                // A wrong guess leaves the code pending for a retry; the fifth clears it, so the
+                // code cannot be guessed within its minute.
+                if (++_pairingFailures >= 5)
+                {
+                    _pairingCode = null;
+                    _pairingExpiresUtc = default;
+                }
                 return StreamDeckBridgeHttpResponse.Error(401, "PAIRING_REJECTED", "Pairing code did not match.");
             }
 
