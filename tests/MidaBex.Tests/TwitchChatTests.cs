@@ -55,6 +55,25 @@ public class TwitchChatTests
     }
 
     [Fact]
+    public async Task OverlappingStartsWithANewToken_ReplaceTheLoopOnce()
+    {
+        var port = Loopback.FreePort();
+        using var listener = new HttpListener();
+        Loopback.Start(listener, port);
+        await using var client = new TwitchIrcClient { ServerUri = new Uri($"ws://127.0.0.1:{port}/") };
+        await client.StartAsync("streamer", "old");
+        var first = AnswerCloseAsync(await AcceptAsync(listener));
+
+        await Task.WhenAll(client.StartAsync("streamer", "new"), client.StartAsync("streamer", "new")).WaitAsync(TimeSpan.FromSeconds(10));
+        await first.WaitAsync(TimeSpan.FromSeconds(10));
+        var second = AnswerCloseAsync(await AcceptAsync(listener));
+
+        var third = listener.GetContextAsync();
+        Assert.NotSame(third, await Task.WhenAny(third, Task.Delay(1000)));
+        Assert.True(client.UsesAccessToken("new"));
+    }
+
+    [Fact]
     public async Task EmoteRefresh_MergesBttvFfzAnd7Tv_LaterProviderWins()
     {
         var answers = new Dictionary<string, string>
@@ -113,25 +132,27 @@ public class TwitchChatTests
 
         var ws = await AcceptAsync(listener);
         await SendAsync(ws, frame);
-        // Reads the client's login lines and answers its close, so disposing the client ends cleanly.
-        _ = Task.Run(async () =>
-        {
-            var buffer = new byte[4096];
-            try
-            {
-                while ((await ws.ReceiveAsync(buffer, CancellationToken.None)).MessageType != WebSocketMessageType.Close)
-                {
-                }
-
-                await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-            }
-            catch (WebSocketException)
-            {
-            }
-        });
+        _ = AnswerCloseAsync(ws);
 
         await sentinelSeen.Task.WaitAsync(TimeSpan.FromSeconds(10));
         return received;
+    }
+
+    /// <summary>Reads the client's lines and answers its close, so a stop or dispose ends cleanly.</summary>
+    private static async Task AnswerCloseAsync(WebSocket ws)
+    {
+        var buffer = new byte[4096];
+        try
+        {
+            while ((await ws.ReceiveAsync(buffer, CancellationToken.None)).MessageType != WebSocketMessageType.Close)
+            {
+            }
+
+            await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+        }
+        catch (WebSocketException)
+        {
+        }
     }
 
     private static async Task<WebSocket> AcceptAsync(HttpListener listener)

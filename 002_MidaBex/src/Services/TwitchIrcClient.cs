@@ -16,6 +16,7 @@ public sealed class TwitchIrcClient : IAsyncDisposable
     private bool _authRejected;
     private int _retryAttempt;
     private readonly object _startGate = new();
+    private readonly SemaphoreSlim _startSerial = new(1, 1);
 
     // Lifecycle events for UI/diag
     public event Action<string>? StatusChanged;
@@ -50,7 +51,7 @@ public sealed class TwitchIrcClient : IAsyncDisposable
     /// <summary>Every line received from IRC before parsing (TWITCH_CHAT), including PING and PRIVMSG.</summary>
     public Action<DiagnosticSeverity, string>? RawInboundLog { get; set; }
 
-    /// <summary>Start IRC for the given login if needed; if connecting/connected as the same account, no-op. Uses <see cref="_startGate"/> to avoid double run-loop starts.</summary>
+    /// <summary>Start IRC for the given login if needed; if connecting/connected as the same account, no-op. Uses <see cref="_startSerial"/> to avoid double run-loop starts.</summary>
     public Task StartAsync(string login, string accessToken) =>
         EnsureStartedAsync(login, accessToken, forceRestart: false);
 
@@ -64,43 +65,53 @@ public sealed class TwitchIrcClient : IAsyncDisposable
         // same account and the same JOIN target.
         var nick = login.Trim().ToLowerInvariant();
 
-        // The first check and the later start are separate locked sections because the stop in
-        // between is awaited, and a lock cannot be held across an await.
-        lock (_startGate)
+        // Overlapping starts run one after another; otherwise both could await the same stop and
+        // then each start a loop, leaving the first running unseen.
+        await _startSerial.WaitAsync().ConfigureAwait(false);
+        try
         {
-            var otherLoop = _loop != null && !_loop.IsCompleted;
-            // A running loop for the same login and token is reused unless auth was rejected or a
-            // restart is forced; a rejected loop is always replaced.
-            if (otherLoop
-                && !_authRejected
-                && string.Equals(_activeLogin, nick, StringComparison.Ordinal)
-                && string.Equals(_activeAccessToken, accessToken, StringComparison.Ordinal)
-                && !forceRestart)
-                return;
-        }
+            // The first check and the later start are separate locked sections because the stop in
+            // between is awaited, and a lock cannot be held across an await.
+            lock (_startGate)
+            {
+                var otherLoop = _loop != null && !_loop.IsCompleted;
+                // A running loop for the same login and token is reused unless auth was rejected or a
+                // restart is forced; a rejected loop is always replaced.
+                if (otherLoop
+                    && !_authRejected
+                    && string.Equals(_activeLogin, nick, StringComparison.Ordinal)
+                    && string.Equals(_activeAccessToken, accessToken, StringComparison.Ordinal)
+                    && !forceRestart)
+                    return;
+            }
 
-        if (IsLoopRunning)
-        {
-            DiagnosticLog?.Invoke(DiagnosticSeverity.Info, "TWITCH_CHAT reconnecting");
-            // Stopping without the disconnected announcement keeps the UI on "Reconnecting"
-            // instead of flashing "Disconnected" before the new loop starts.
-            await StopCoreAsync(announceDisconnected: false).ConfigureAwait(false);
-            StatusChanged?.Invoke("Chat: Reconnecting...");
-        }
+            if (IsLoopRunning)
+            {
+                DiagnosticLog?.Invoke(DiagnosticSeverity.Info, "TWITCH_CHAT reconnecting");
+                // Stopping without the disconnected announcement keeps the UI on "Reconnecting"
+                // instead of flashing "Disconnected" before the new loop starts.
+                await StopCoreAsync(announceDisconnected: false).ConfigureAwait(false);
+                StatusChanged?.Invoke("Chat: Reconnecting...");
+            }
 
-        lock (_startGate)
+            lock (_startGate)
+            {
+                _authRejected = false;
+                _retryAttempt = 0;
+                _activeLogin = nick;
+                _activeAccessToken = accessToken;
+                _cts = new CancellationTokenSource();
+                var token = accessToken;
+                var cts = _cts;
+                // The loop captures its own token source and credentials so a later start that
+                // replaces _cts and _activeAccessToken cannot cancel or re-credential a loop that is
+                // still draining.
+                _loop = Task.Run(() => RunAsync(nick, token, cts.Token));
+            }
+        }
+        finally
         {
-            _authRejected = false;
-            _retryAttempt = 0;
-            _activeLogin = nick;
-            _activeAccessToken = accessToken;
-            _cts = new CancellationTokenSource();
-            var token = accessToken;
-            var cts = _cts;
-            // The loop captures its own token source and credentials so a later start that
-            // replaces _cts and _activeAccessToken cannot cancel or re-credential a loop that is
-            // still draining.
-            _loop = Task.Run(() => RunAsync(nick, token, cts.Token));
+            _startSerial.Release();
         }
     }
 
@@ -327,7 +338,7 @@ public sealed class TwitchIrcClient : IAsyncDisposable
                     int.TryParse(bitsVal, NumberStyles.Integer, CultureInfo.InvariantCulture, out var bits) &&
                     bits > 0)
                 {
-                    // PrefixedPrivmsgChars records the added prefix length so emote ranges can be
+                    // IrcEmotesIndexOffset records the added prefix length so emote ranges can be
                     // shifted; for 100 bits "[100 bits] " is 11 characters.
                     var prefix = $"[{bits} bits] ";
                     bitPrefixLength = prefix.Length;
@@ -363,9 +374,9 @@ public sealed class TwitchIrcClient : IAsyncDisposable
     private static bool TryParseUserNotice(string work, out string? trailing)
     {
         trailing = null;
-        // Matching on the server host plus command keeps user text that mentions USERNOTICE from
-        // being taken as a notice.
-        var idx = work.IndexOf("tmi.twitch.tv USERNOTICE ", StringComparison.OrdinalIgnoreCase);
+        // Matching the server prefix at the start of the line keeps user text that mentions
+        // USERNOTICE from being taken as a notice.
+        var idx = work.StartsWith(":tmi.twitch.tv USERNOTICE ", StringComparison.OrdinalIgnoreCase) ? 1 : -1;
         if (idx < 0)
             return false;
 
@@ -423,14 +434,15 @@ public sealed class TwitchIrcClient : IAsyncDisposable
     {
         if (string.IsNullOrEmpty(value)) return "";
 
-        // The double backslash is replaced last so an escaped backslash followed by "s" is not
-        // turned into a space.
+        // The double backslash is set aside first and restored last, so an escaped backslash
+        // followed by "s" is not turned into a space.
         return value
+            .Replace("\\\\", "\0", StringComparison.Ordinal)
             .Replace("\\s", " ", StringComparison.Ordinal)
             .Replace("\\:", ":", StringComparison.Ordinal)
             .Replace("\\n", "\n", StringComparison.Ordinal)
             .Replace("\\r", "\r", StringComparison.Ordinal)
-            .Replace("\\\\", "\\", StringComparison.Ordinal);
+            .Replace("\0", "\\", StringComparison.Ordinal);
     }
 
     private static string? BuildUserNoticeFallback(IReadOnlyDictionary<string, string> tags)
