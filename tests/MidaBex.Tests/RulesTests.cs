@@ -81,7 +81,7 @@ public sealed class RulesTests
     [InlineData(true, false, false, TwitchLiveAccessHint.StillValid, TwitchTokenAction.UseCurrentTokenWithoutNetworkRefresh)]
     [InlineData(true, false, true, TwitchLiveAccessHint.NotChecked, TwitchTokenAction.UseCurrentTokenWithoutNetworkRefresh)]
     [InlineData(true, false, true, TwitchLiveAccessHint.ExpiringSoon, TwitchTokenAction.Refresh)]
-    [InlineData(true, false, false, TwitchLiveAccessHint.Rejected, TwitchTokenAction.Refresh)]
+    [InlineData(true, false, true, TwitchLiveAccessHint.Rejected, TwitchTokenAction.Refresh)]
     public void TokenHealth_Decide(bool secrets, bool unrecoverable, bool locallyValid, TwitchLiveAccessHint live,
         TwitchTokenAction action)
     {

@@ -104,8 +104,10 @@ public sealed class EmoteService
             sanitized[kv.Key.Trim()] = kv.Value.Trim();
         }
 
-        // The map is replaced only after all fetches finish. A cancelled or failed refresh leaves
-        // the previous emotes in place.
+        // The map is replaced only after all fetches finish. A cancelled refresh, or one where
+        // every source failed, leaves the previous emotes in place.
+        if (ct.IsCancellationRequested || sanitized.Count == 0)
+            return;
         _emotes.Clear();
         foreach (var kv in sanitized)
             _emotes[kv.Key] = kv.Value;

@@ -62,8 +62,9 @@ public sealed class SettingsStore
             }
 
             var settings = Parse(File.ReadAllText(_file));
-            // Runs before the identity check so the token strip and save happen first.
-            MigratePlaintextTokensIfNeeded(ref settings);
+            // Runs before the identity check so the token strip and save happen first. A failed
+            // save keeps the loaded settings; the tokens are already in the secure store.
+            try { MigratePlaintextTokensIfNeeded(ref settings); } catch { }
             if (DesktopInstanceIdentity.Ensure(settings))
             {
                 // Best-effort save: a write failure here must not block startup.

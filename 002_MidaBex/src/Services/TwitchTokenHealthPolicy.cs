@@ -36,9 +36,9 @@ public static class TwitchTokenHealthPolicy
             return TwitchTokenAction.None;
         }
 
-        // A local clock that says valid is only trusted if live validate did not report
-        // ExpiringSoon; Rejected or NotChecked with a stale clock lead to Refresh.
-        if (accessValidByLocalClock && live != TwitchLiveAccessHint.ExpiringSoon)
+        // A local clock that says valid is only trusted if live validate reported neither
+        // ExpiringSoon nor Rejected; NotChecked with a stale clock leads to Refresh.
+        if (accessValidByLocalClock && live is not (TwitchLiveAccessHint.ExpiringSoon or TwitchLiveAccessHint.Rejected))
         {
             return TwitchTokenAction.None;
         }
