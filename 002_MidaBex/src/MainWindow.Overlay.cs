@@ -566,10 +566,15 @@ public partial class MainWindow
                              0,
                              (int)SystemParameters.PrimaryScreenWidth,
                              (int)SystemParameters.PrimaryScreenHeight);
-        var screenLeft = screenRect.Left;
-        var screenTop = screenRect.Top;
-        var screenWidth = screenRect.Width;
-        var screenHeight = screenRect.Height;
+        // Forms reports physical pixels and WPF places windows in device-independent units, so
+        // the Forms bounds are divided by the DPI scale; the WPF fallback is already in those units.
+        var dpi = System.Windows.Forms.Screen.PrimaryScreen is null
+            ? new DpiScale(1, 1)
+            : System.Windows.Media.VisualTreeHelper.GetDpi(this);
+        var screenLeft = screenRect.Left / dpi.DpiScaleX;
+        var screenTop = screenRect.Top / dpi.DpiScaleY;
+        var screenWidth = screenRect.Width / dpi.DpiScaleX;
+        var screenHeight = screenRect.Height / dpi.DpiScaleY;
 
         // Each window keeps saved bounds only when they pass the check against the primary screen
         // size; otherwise a default is applied and written back to settings.

@@ -276,6 +276,8 @@ public static class ClipTempCache
             // The cap is checked before writing, so a partial file over the limit is never kept.
             if (total > MaxClipFileBytes)
             {
+                // The write stream shares nothing, so it is closed before the delete.
+                await fs.DisposeAsync().ConfigureAwait(false);
                 try { File.Delete(target); }
                 catch
                 {

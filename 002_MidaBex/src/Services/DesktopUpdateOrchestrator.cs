@@ -452,7 +452,7 @@ public sealed class DesktopUpdateOrchestrator
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetDirectoryName(installerPath) ?? Environment.CurrentDirectory
             };
-            var p = Process.Start(psi);
+            using var p = Process.Start(psi);
             if (p == null)
             {
                 _log.LogUpdate(DiagnosticSeverity.Error, "INSTALLER_DIRECT_LAUNCH_FAIL process_null");
@@ -515,7 +515,7 @@ public sealed class DesktopUpdateOrchestrator
             psi.ArgumentList.Add("--temp-dir");
             psi.ArgumentList.Add(tempDir);
             // Success means only that no exception was thrown; the process is not awaited.
-            Process.Start(psi);
+            using var updater = Process.Start(psi);
             return true;
         }
         catch (Exception ex)
