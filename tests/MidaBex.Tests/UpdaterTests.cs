@@ -140,10 +140,14 @@ public sealed class UpdaterTests
         Assert.True(UpdaterHandoff.IsForbiddenRelaunchPath(path, true, Path.GetTempPath(), "/pf"));
     }
 
-    [Fact]
-    public void Run_TakesItsStepsInOrder()
+    // On Windows the production row relaunches ZensaZaControls\MidaBex\MidaBex.exe, whose MidaBex
+    // folder is not the legacy install.
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void Run_TakesItsStepsInOrder(bool beta)
     {
-        var ops = new Ops { Beta = true };
+        var ops = new Ops { Beta = beta };
 
         var exit = UpdaterHandoff.Run(ops.Args(oldPid: 7), ops);
 
@@ -151,7 +155,7 @@ public sealed class UpdaterTests
         // refuses it after the install.
         var expected = new List<string>
         {
-            "exists " + ops.Installer, "pid 7", "mutex " + UpdaterHandoff.BetaMutexName,
+            "exists " + ops.Installer, "pid 7", "mutex " + (beta ? UpdaterHandoff.BetaMutexName : UpdaterHandoff.ProductionMutexName),
             "install " + ops.Installer + " /DIR=\"" + Path.GetDirectoryName(ops.Canonical) + "\"",
             "exists " + ops.Canonical,
         };
@@ -161,7 +165,7 @@ public sealed class UpdaterTests
         Assert.Equal(OperatingSystem.IsWindows() ? UpdaterHandoff.ExitOk : UpdaterHandoff.ExitForbiddenRelaunch, exit);
         Assert.Equal(expected, ops.Calls);
         Assert.Equal("TEMP_UPDATER_CREATED path=" + ops.Temp, ops.Lines[0]);
-        Assert.Contains("ENVIRONMENT=beta", ops.Lines);
+        Assert.Contains("ENVIRONMENT=" + (beta ? "beta" : "production"), ops.Lines);
         Assert.Contains("OLD_PID_EXITED pid=7", ops.Lines);
     }
 
