@@ -314,14 +314,11 @@ public sealed class MediaInspectionService
             args.Add(seekSeconds.Value.ToString("0.###", CultureInfo.InvariantCulture));
         }
 
-        args.Add("-hide_banner");
-        // ffmpeg's own VP8 and VP9 decoders drop the WebM alpha layer, so those go through libvpx;
-        // other codecs keep ffmpeg's default decoder.
-        var decoder = codec?.ToLowerInvariant() switch { "vp8" => "libvpx", "vp9" => "libvpx-vp9", _ => null };
-        if (decoder != null)
-            args.AddRange(new[] { "-c:v", decoder });
         args.AddRange(new[]
         {
+            "-hide_banner",
+            // ffmpeg's own VP8 and VP9 decoders drop the WebM alpha layer, so libvpx decodes both.
+            "-c:v", string.Equals(codec, "vp9", StringComparison.OrdinalIgnoreCase) ? "libvpx-vp9" : "libvpx",
             "-i", path,
             "-frames:v", "1",
             "-vf", "format=rgba,alphaextract,signalstats,metadata=print:key=lavfi.signalstats.YAVG",
