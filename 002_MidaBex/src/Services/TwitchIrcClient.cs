@@ -439,7 +439,7 @@ public sealed class TwitchIrcClient : IAsyncDisposable
         return value
             .Replace("\\\\", "\0", StringComparison.Ordinal)
             .Replace("\\s", " ", StringComparison.Ordinal)
-            .Replace("\\:", ":", StringComparison.Ordinal)
+            .Replace("\\:", ";", StringComparison.Ordinal)
             .Replace("\\n", "\n", StringComparison.Ordinal)
             .Replace("\\r", "\r", StringComparison.Ordinal)
             .Replace("\0", "\\", StringComparison.Ordinal);
