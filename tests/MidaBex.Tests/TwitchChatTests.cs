@@ -66,7 +66,7 @@ public class TwitchChatTests
 
         await Task.WhenAll(client.StartAsync("streamer", "new"), client.StartAsync("streamer", "new")).WaitAsync(TimeSpan.FromSeconds(10));
         await first.WaitAsync(TimeSpan.FromSeconds(10));
-        var second = AnswerCloseAsync(await AcceptAsync(listener));
+        _ = AnswerCloseAsync(await AcceptAsync(listener));
 
         var third = listener.GetContextAsync();
         Assert.NotSame(third, await Task.WhenAny(third, Task.Delay(1000)));

@@ -376,11 +376,10 @@ public sealed class TwitchIrcClient : IAsyncDisposable
         trailing = null;
         // Matching the server prefix at the start of the line keeps user text that mentions
         // USERNOTICE from being taken as a notice.
-        var idx = work.StartsWith(":tmi.twitch.tv USERNOTICE ", StringComparison.OrdinalIgnoreCase) ? 1 : -1;
-        if (idx < 0)
+        if (!work.StartsWith(":tmi.twitch.tv USERNOTICE ", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        var rest = work.Substring(idx + "tmi.twitch.tv USERNOTICE ".Length).TrimStart();
+        var rest = work.Substring(":tmi.twitch.tv USERNOTICE ".Length).TrimStart();
         if (!rest.StartsWith('#'))
             return false;
 
